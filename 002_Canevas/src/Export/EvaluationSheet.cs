@@ -3,9 +3,6 @@ using Canevas.Data;
 
 namespace Canevas.Export;
 
-/// <summary>Kind of a line in the evaluation sheet.</summary>
-public enum SheetItemKind { Text, Heading1, Heading2, Bold }
-
 /// <summary>A line in the evaluation sheet.</summary>
 public sealed record SheetItem(SheetItemKind Kind, string Text);
 
