@@ -69,7 +69,7 @@ public partial class ApiClient : Node
 			}
 			// Only transport failures collapse to -1. HTTP error statuses such as 401 or 500 reach
 			// the caller unchanged.
-			var finalCode = outcome == RequestOutcome.Success ? code : -1;
+			var finalCode = outcome == RequestOutcome.Response ? code : -1;
 			// AppState is notified of a 426 before the caller's callback runs, and the caller
 			// still receives the 426 and its body.
 			if (finalCode == 426) AppState.Instance.OnUpdateRequired(ServerVersionInfo.FromJson(System.Text.Encoding.UTF8.GetString(bytes))); // version gate
@@ -93,22 +93,22 @@ public partial class ApiClient : Node
 
 	/// <summary>
 	/// Transport results are bucketed into the outcome kinds that RetryPolicy decides on. Any
-	/// result not listed here counts as OtherTransportFailure.
+	/// result not listed here counts as OtherFailure.
 	/// </summary>
 	static RequestOutcome Classify(HttpRequest.Result result)
 	{
 		switch (result)
 		{
-			case HttpRequest.Result.Success: return RequestOutcome.Success;
+			case HttpRequest.Result.Success: return RequestOutcome.Response;
 			case HttpRequest.Result.CantConnect:
 			case HttpRequest.Result.CantResolve:
 				return RequestOutcome.ConnectFailed;
 			case HttpRequest.Result.ChunkedBodySizeMismatch:
 			case HttpRequest.Result.ConnectionError:
 			case HttpRequest.Result.NoResponse:
-				return RequestOutcome.NetworkError;
-			case HttpRequest.Result.Timeout: return RequestOutcome.Timeout;
-			default: return RequestOutcome.OtherTransportFailure;
+				return RequestOutcome.ConnectionLost;
+			case HttpRequest.Result.Timeout: return RequestOutcome.TimedOut;
+			default: return RequestOutcome.OtherFailure;
 		}
 	}
 

@@ -50,7 +50,7 @@ public partial class AppState : Node
             // Quit only takes effect at the end of the frame. The fallback identity below lets the
             // rest of _EnterTree and other autoloads run until then without a null Build.
             GetTree().Quit(1);
-            Build = new BuildInfo("0.0.0-dev", "http://localhost:5080", ReleaseChannel.Development, "");
+            Build = new BuildInfo("0.0.0-dev", "http://localhost:5080", ReleaseChannel.Dev, "");
         }
 
         // When an installed copy takes over, this process still finishes its setup. IsHandingOver
@@ -646,8 +646,8 @@ public partial class AppState : Node
                     Bank.Upsert(
                         d["id"].AsString(),
                         d.ContainsKey("text") ? d["text"].AsString() : "",
-                        d.ContainsKey("section") ? (SectionType)(int)d["section"].AsInt64() : SectionType.Technique,
-                        d.ContainsKey("competence") ? (CompetenceType)(int)d["competence"].AsInt64() : CompetenceType.OutilsAgents,
+                        d.ContainsKey("section") ? (SectionType)(int)d["section"].AsInt64() : SectionType.Competence,
+                        d.ContainsKey("competence") ? (CompetenceType)(int)d["competence"].AsInt64() : CompetenceType.SavoirFaire,
                         d.ContainsKey("competenceName") ? d["competenceName"].AsString() : "",
                         d.ContainsKey("family") ? d["family"].AsString() : "");
                 }

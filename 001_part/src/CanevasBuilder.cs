@@ -48,7 +48,7 @@ public partial class CanevasBuilder : Control
     private VBoxContainer _compList;
     private readonly List<string> _familyIds = new();
     private string _familyFilter = "01";
-    private QuestionApproach _approachFilter = QuestionApproach.None;
+    private QuestionApproach _approachFilter = QuestionApproach.Aucune;
 
     private InterviewCanvas Model => AppState.Instance.Canvas;
 
@@ -232,7 +232,7 @@ public partial class CanevasBuilder : Control
         FillList("%BankTabs/Introduction/List", bank.BySection(SectionType.Introduction).ToList(), null);
         FillCompetences();
         FillList("%BankTabs/Conclusion/List", bank.BySection(SectionType.Conclusion).ToList(), null);
-        FillList("%BankTabs/Personnalisées/List", bank.BySection(SectionType.Custom).ToList(),
+        FillList("%BankTabs/Personnalisées/List", bank.BySection(SectionType.Personnalisee).ToList(),
             "Aucune question personnalisée pour l'instant. Utilisez « + Question personnalisée ».");
     }
 
@@ -262,7 +262,7 @@ public partial class CanevasBuilder : Control
         _approachOpt.ItemSelected += idx =>
         {
             // Item 0 is "Toutes les approches", so item n maps to ApproachQuestions.Order[n-1].
-            _approachFilter = idx <= 0 ? QuestionApproach.None : ApproachQuestions.Order[(int)idx - 1];
+            _approachFilter = idx <= 0 ? QuestionApproach.Aucune : ApproachQuestions.Order[(int)idx - 1];
             FillCompetences();
         };
         filters.AddChild(_familyOpt);
@@ -342,9 +342,9 @@ public partial class CanevasBuilder : Control
         // A search spans all families, so the family menu has no effect while search text is
         // present.
         _familyOpt.Disabled = searching;
-        var competenceQuestions = bank.BySection(SectionType.Competences)
+        var competenceQuestions = bank.BySection(SectionType.Competence)
             .Where(q => searching || r.FamilyOf(q) == _familyFilter)
-            .Where(q => _approachFilter == QuestionApproach.None || q.Approach == _approachFilter)
+            .Where(q => _approachFilter == QuestionApproach.Aucune || q.Approach == _approachFilter)
             .Where(q => bank.CompetenceInCategory(r.KeyOf(q), _categoryFilter))
             .ToList();
 
@@ -491,7 +491,7 @@ public partial class CanevasBuilder : Control
                 cb.ButtonPressed = !cb.ButtonPressed;
         };
         textBox.AddChild(label);
-        if (q.Approach != QuestionApproach.None)
+        if (q.Approach != QuestionApproach.Aucune)
         {
             var tag = ThemeFactory.Pill(Question.ApproachLabel(q.Approach), ThemeFactory.SurfaceAlt, ThemeFactory.Muted, 11);
             tag.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
@@ -631,7 +631,7 @@ public partial class CanevasBuilder : Control
 
         SectionPreview(sb, c, SectionType.Introduction, "Questions d'introduction");
 
-        var competences = c.BySection(SectionType.Competences).ToList();
+        var competences = c.BySection(SectionType.Competence).ToList();
         if (competences.Count > 0)
         {
             SectionTitle(sb, "Questions par compétences");
@@ -650,7 +650,7 @@ public partial class CanevasBuilder : Control
         }
 
         SectionPreview(sb, c, SectionType.Conclusion, "Questions de conclusion");
-        SectionPreview(sb, c, SectionType.Custom, "Questions personnalisées");
+        SectionPreview(sb, c, SectionType.Personnalisee, "Questions personnalisées");
 
         _preview.Text = sb.ToString();
     }
@@ -682,7 +682,7 @@ public partial class CanevasBuilder : Control
         section.AddItem("Conclusion");
         section.AddItem("Personnalisée");
         // The menu order (Introduction, Competence, Conclusion, Custom) is read back as indices 0
-        // to 3 and compared with (int)SectionType.Competences elsewhere. It must stay in step with
+        // to 3 and compared with (int)SectionType.Competence elsewhere. It must stay in step with
         // those values.
         section.Selected = 3;
 
@@ -727,7 +727,7 @@ public partial class CanevasBuilder : Control
         int sectionIdx = q.Section switch
         {
             SectionType.Introduction => 0,
-            SectionType.Competences => 1,
+            SectionType.Competence => 1,
             SectionType.Conclusion => 2,
             _ => 3,
         };
@@ -735,9 +735,9 @@ public partial class CanevasBuilder : Control
 
         GetNode<OptionButton>("CustomDialog/Form/FamilyOpt").Selected = FamilyIndex(Referentiel.Current.FamilyOf(q));
         UpdateCompetenceFieldsVisibility(sectionIdx);
-        // This compares the menu index with the enum value, which holds only while Competences is
+        // This compares the menu index with the enum value, which holds only while Competence is
         // 1 in both.
-        if (sectionIdx == (int)SectionType.Competences)
+        if (sectionIdx == (int)SectionType.Competence)
         {
             // PopulateCompExisting remet la liste sur « Nouvelle compétence… » ; la compétence
             // de la question peut justement exister dans la banque, ce qui la rend non éditable
@@ -761,7 +761,7 @@ public partial class CanevasBuilder : Control
 
     private void UpdateCompetenceFieldsVisibility(int sectionIdx)
     {
-        bool showComp = sectionIdx == (int)SectionType.Competences;
+        bool showComp = sectionIdx == (int)SectionType.Competence;
         GetNode<Label>("CustomDialog/Form/FamilyLabel").Visible = showComp;
         GetNode<OptionButton>("CustomDialog/Form/FamilyOpt").Visible = showComp;
         GetNode<Label>("CustomDialog/Form/CompExistingLabel").Visible = showComp;
@@ -818,7 +818,7 @@ public partial class CanevasBuilder : Control
     private static int TabIndexFor(SectionType s) => s switch
     {
         SectionType.Introduction => 0,
-        SectionType.Competences => 1,
+        SectionType.Competence => 1,
         SectionType.Conclusion => 2,
         _ => 3,
     };
@@ -828,7 +828,7 @@ public partial class CanevasBuilder : Control
     {
         // The search is cleared and the family switched so that the created or edited question is
         // visible in the list.
-        if (section == SectionType.Competences && !string.IsNullOrEmpty(family))
+        if (section == SectionType.Competence && !string.IsNullOrEmpty(family))
         {
             _familyFilter = family;
             _search.Text = "";
@@ -848,18 +848,18 @@ public partial class CanevasBuilder : Control
         SectionType section = sectionIdx switch
         {
             0 => SectionType.Introduction,
-            1 => SectionType.Competences,
+            1 => SectionType.Competence,
             2 => SectionType.Conclusion,
-            _ => SectionType.Custom,
+            _ => SectionType.Personnalisee,
         };
 
-        var comp = CompetenceType.None;
+        var comp = CompetenceType.Aucune;
         string compName = "";
         string family = "";
-        if (section == SectionType.Competences)
+        if (section == SectionType.Competence)
         {
-            // Questions added to the competence section are always stored as Technical.
-            comp = CompetenceType.Technical;
+            // Questions added to the competence section are always stored as SavoirFaire.
+            comp = CompetenceType.SavoirFaire;
             family = FamilyFromIndex(compFamilyIdx);
             var existing = GetNode<OptionButton>("CustomDialog/Form/CompExisting");
             // An existing competence picked from the list wins over anything typed in the free

@@ -316,9 +316,9 @@ public partial class Conseils : Control
         }
 
         Tool("Titre", "Titre de section (## au début de la ligne)",
-            () => StyleLines(LineStyle.Heading));
+            () => StyleLines(LineStyle.Heading2));
         Tool("Sous-titre", "Sous-titre (### au début de la ligne)",
-            () => StyleLines(LineStyle.Subheading));
+            () => StyleLines(LineStyle.Heading3));
         bar.AddChild(new VSeparator());
         Tool("\uE8DD  Gras", "**texte en gras**", () => WrapSelection("**", "texte en gras"));
         Tool("\uE8DB  Italique", "*texte en italique*", () => WrapSelection("*", "texte en italique"));

@@ -22,7 +22,7 @@ public static class InstalledCopyLauncher
     {
         // Development builds and editor runs never hand over, so a developer always runs the code
         // in front of them.
-        if (build.Channel == ReleaseChannel.Development || OS.HasFeature("editor")) return false;
+        if (build.Channel == ReleaseChannel.Dev || OS.HasFeature("editor")) return false;
         // Any user arguments mean an explicit launch that must not be redirected; the registry
         // lookup below exists only on Windows.
         if (OS.GetCmdlineUserArgs().Length != 0 || !OperatingSystem.IsWindows()) return false;

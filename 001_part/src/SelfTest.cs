@@ -277,9 +277,9 @@ public partial class SelfTest : Node
 			state.Canvas.JobTitle = "Analyste RH";
 			state.Canvas.Evaluators = "Marie Tremblay";
 			state.Canvas.InterviewDate = "2026-10-15";
-			foreach (var q in state.Bank.BySection(SectionType.Context).Take(2)
-				.Concat(state.Bank.BySection(SectionType.CompetencesClePme).Take(4))
-				.Concat(state.Bank.BySection(SectionType.Finalisation).Take(1)))
+			foreach (var q in state.Bank.BySection(SectionType.Introduction).Take(2)
+				.Concat(state.Bank.BySection(SectionType.Competence).Take(4))
+				.Concat(state.Bank.BySection(SectionType.Conclusion).Take(1)))
 			{
 				state.ToggleQuestion(q);
 			}
