@@ -30,12 +30,17 @@ public static class Start
             .FirstOrDefault(a => a.Key == "GodotProjectPath")?.Value ?? System.AppContext.BaseDirectory;
         OS.SetCmdlineUserArgs(args);
 
-        ResourceLoader.RegisterScene(App.LoginScene, () => new Login());
+        // What the scenes declare that the scripts rely on: the register dialog stays open for its errors.
+        ResourceLoader.RegisterScene(App.LoginScene, () => new Login(),
+            scene => scene.GetNode<AcceptDialog>("RegisterDialog").DialogHideOnOk = false);
         ResourceLoader.RegisterScene(App.HomeScene, () => new Home());
         ResourceLoader.RegisterScene(App.ConseilsScene, () => new Conseils());
         // The bank's tabs, in the order the scene declares them (TabIndexFor relies on it).
-        ResourceLoader.RegisterScene(App.CanevasScene, () => new CanevasBuilder(),
-            "%BankTabs/Introduction", "%BankTabs/Compétences", "%BankTabs/Conclusion", "%BankTabs/Personnalisées");
+        ResourceLoader.RegisterScene(App.CanevasScene, () => new CanevasBuilder(), scene =>
+        {
+            foreach (var tab in new[] { "Introduction", "Compétences", "Conclusion", "Personnalisées" })
+                scene.GetNode<VBoxContainer>("%BankTabs/" + tab);
+        });
         ResourceLoader.RegisterScene(App.PlanificationScene, () => new Planification());
         ResourceLoader.RegisterScene("res://Scenes/App.tscn", () => new App());
 

@@ -1,6 +1,6 @@
 // Stand-in for the Godot engine (GodotSharp 4.x names, only the members the project calls), headless.
 // Scenes: .tscn files are not read. The start registers, for each scene path, the script class of its
-// root (and, where the scene's order matters, the node paths it declares, in order). GetNode on a scene
+// root (and, where the project relies on them, what the scene declares: node order, a setting). GetNode on a scene
 // instance creates the node the scene would have declared: of the asked type, named by the path; a
 // placeholder made for an intermediate segment is replaced by the asked type when first asked for.
 using System;
@@ -14,14 +14,14 @@ public partial class Resource : RefCounted { }
 public partial class PackedScene : Resource
 {
     internal Func<Node> Create;
-    internal string[] Declared = System.Array.Empty<string>();
+    internal Action<Node> Declare;
 
     public Node Instantiate()
     {
         var root = Create();
         if (root.Name.IsEmpty) root.Name = root.GetType().Name;
         Scenes.MarkRoot(root);
-        foreach (var path in Declared) Scenes.Resolve(root, path, null);
+        Declare?.Invoke(root);
         return root;
     }
 
@@ -34,9 +34,9 @@ public static partial class ResourceLoader
 
     private static readonly Dictionary<string, PackedScene> Registered = new();
 
-    /// <summary>Stand-in only: what a scene file would hold, its root's script class and the paths it declares in order.</summary>
-    public static void RegisterScene(string path, Func<Node> root, params string[] declaredPaths) =>
-        Registered[path] = new PackedScene { Create = root, Declared = declaredPaths };
+    /// <summary>Stand-in only: what a scene file would hold, its root's script class and what it declares.</summary>
+    public static void RegisterScene(string path, Func<Node> root, Action<Node> declare = null) =>
+        Registered[path] = new PackedScene { Create = root, Declare = declare };
 
     public static T Load<T>(string path, string typeHint = null, CacheMode cacheMode = CacheMode.Reuse) where T : class =>
         Registered.TryGetValue(path, out var scene) ? scene as T : null;

@@ -69,6 +69,25 @@ sealed class Running : IDisposable
         button.EmitSignal(BaseButton.SignalName.Pressed);
     }
 
+    public T Named<T>(string name) where T : Node => One<T>(n => n.Name == name);
+
+    /// <summary>Fills the Login page and presses its button.</summary>
+    public void Login(string user, string password)
+    {
+        Until(() => Named<Button>("LoginBtn") != null, "login page");
+        Named<LineEdit>("UserEdit").Text = user;
+        Named<LineEdit>("PassEdit").Text = password;
+        Named<Button>("LoginBtn").EmitSignal(BaseButton.SignalName.Pressed);
+    }
+
+    /// <summary>Signs in from the Login page and waits for Home.</summary>
+    public Running SignIn(string user, string password = "motdepasse1")
+    {
+        Login(user, password);
+        Until(() => One<Home>() != null, "home after sign-in");
+        return this;
+    }
+
     public string UserFile(string name) => Path.Combine(UserDir, "Canevas", "dev", name);
 
     public static int FreePort()
