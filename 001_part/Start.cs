@@ -35,11 +35,14 @@ public static class Start
             scene => scene.GetNode<AcceptDialog>("RegisterDialog").DialogHideOnOk = false);
         ResourceLoader.RegisterScene(App.HomeScene, () => new Home());
         ResourceLoader.RegisterScene(App.ConseilsScene, () => new Conseils());
-        // The bank's tabs, in the order the scene declares them (TabIndexFor relies on it).
+        // The bank's tabs, in the order the scene declares them (TabIndexFor relies on it), and the
+        // preview card in the left column, which the builder turns into tabs.
         ResourceLoader.RegisterScene(App.CanevasScene, () => new CanevasBuilder(), scene =>
         {
+            scene.GetNode<TabContainer>("%BankTabs");
             foreach (var tab in new[] { "Introduction", "Compétences", "Conclusion", "Personnalisées" })
                 scene.GetNode<VBoxContainer>("%BankTabs/" + tab);
+            scene.GetNode<PanelContainer>("%Left/PreviewCard").UniqueNameInOwner = true;
         });
         ResourceLoader.RegisterScene(App.PlanificationScene, () => new Planification());
         ResourceLoader.RegisterScene("res://Scenes/App.tscn", () => new App());

@@ -340,9 +340,9 @@ public partial class ComparisonDialog : AcceptDialog
         {
             foreach (var (_, check) in _entries)
             {
-                if (check.GetParent() == child)
+                if (child.IsAncestorOf(check))
                 {
-                    child.RemoveChild(check);
+                    check.GetParent().RemoveChild(check);
                 }
             }
             // QueueFree frees the node later. Anything that must survive has to be detached before

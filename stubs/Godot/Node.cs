@@ -65,6 +65,13 @@ public partial class Node : GodotObject
     public Array<Node> GetChildren(bool includeInternal = false) => new(_children);
     public bool IsQueuedForDeletion() => _queuedForDeletion;
 
+    public bool IsAncestorOf(Node node)
+    {
+        for (var n = node?._parent; n != null; n = n._parent)
+            if (n == this) return true;
+        return false;
+    }
+
     /// <summary>The nearest enclosing viewport (a window, or the root).</summary>
     public Viewport GetViewport()
     {
