@@ -16,7 +16,7 @@ public sealed record GuideBody(string? Title, string? Content, int BaseVersion);
 public sealed record OrderBody(List<string>? Ids);
 public sealed record ImageBody(string? Data);
 
-public sealed class Api(Store store, string[] editors)
+public sealed class Api(Store store)
 {
     public const int MaxImageBytes = 5 * 1024 * 1024;
     private static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(15);
@@ -27,7 +27,7 @@ public sealed class Api(Store store, string[] editors)
     private static readonly IResult NotFound = Error(404, "Élément introuvable.");
     private static readonly IResult Forbidden = Error(403, "Réservé aux éditeurs des guides.");
 
-    private bool IsEditor(User user) => editors.Contains(user.Username, StringComparer.OrdinalIgnoreCase);
+    private bool IsEditor(User user) => store.Editors.Contains(user.Username);
 
     private object UserInfo(User u) => new { id = u.Id, username = u.Username, displayName = u.DisplayName, canEditGuides = IsEditor(u) };
 

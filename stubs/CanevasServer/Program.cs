@@ -33,9 +33,10 @@ public static class Server
         };
         var release = Release.Publish(config["release-version"], config["release-key"]);
 
+        var store = new Store(editors);
+        builder.Services.AddSingleton(store);
         var app = builder.Build();
-        var store = new Store();
-        var context = new Api(store, editors);
+        var context = new Api(store);
 
         // Clients below the minimum version get 426 with the version information (not on /api/version,
         // which tells them the policy, nor on /health and /download/, which the update needs).

@@ -58,9 +58,11 @@ public sealed class Guide
 }
 
 /// <summary>Everything the server knows; one lock guards it all.</summary>
-public sealed class Store
+public sealed class Store(IEnumerable<string> editors)
 {
     public object Gate { get; } = new();
+    /// <summary>The usernames that may edit the shared guides.</summary>
+    public HashSet<string> Editors { get; } = new(editors, StringComparer.OrdinalIgnoreCase);
     public List<User> Users { get; } = new();
     public Dictionary<string, User> Sessions { get; } = new();
     public List<Guide> Guides { get; } = new();

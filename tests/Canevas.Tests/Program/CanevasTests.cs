@@ -3,7 +3,6 @@ using Canevas.Core;
 using Canevas.Data;
 using DocumentFormat.OpenXml.Packaging;
 using Godot;
-using SkiaSharp;
 using Xunit;
 
 namespace Canevas.Tests.Program;
@@ -228,9 +227,7 @@ public class CanevasTests : IDisposable
         Type(N<LineEdit>("CompanyEdit"), "Groupe Exemple");
         var dir = Directory.CreateTempSubdirectory("export-").FullName;
         var logo = Path.Combine(dir, "logo.png");
-        using (var bitmap = new SKBitmap(1200, 300))
-        using (var data = bitmap.Encode(SKEncodedImageFormat.Png, 100))
-            File.WriteAllBytes(logo, data.ToArray());
+        Running.Png(1200, 300, logo);
         N<FileDialog>("LogoDialog").EmitSignal("file_selected", logo);
         Assert.Equal((600, 150, "Logo ajouté."), (State.Canvas.LogoWidth, State.Canvas.LogoHeight, Status));
         Assert.NotNull(N<TextureRect>("LogoPreview").Texture);

@@ -90,6 +90,16 @@ sealed class Running : IDisposable
 
     public string UserFile(string name) => Path.Combine(UserDir, "Canevas", "dev", name);
 
+    /// <summary>A PNG image of that size, written to a temporary file when a name is given.</summary>
+    public static byte[] Png(int width, int height, string file = null)
+    {
+        using var bitmap = new SkiaSharp.SKBitmap(width, height);
+        bitmap.Erase(SkiaSharp.SKColors.SteelBlue);
+        using var data = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+        if (file != null) File.WriteAllBytes(file, data.ToArray());
+        return data.ToArray();
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

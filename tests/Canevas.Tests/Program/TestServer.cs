@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Canevas.Tests.Program;
 
@@ -10,6 +11,7 @@ sealed class TestServer : IDisposable
     static readonly HttpClient Http = new();
     readonly WebApplication _app;
     public string Url { get; }
+    public CanevasServer.Store Store => _app.Services.GetRequiredService<CanevasServer.Store>();
 
     public TestServer(params string[] options)
     {
@@ -24,6 +26,10 @@ sealed class TestServer : IDisposable
         var answer = Call(HttpMethod.Post, "/api/auth/register", new { username, email = username + "@exemple.com", password, displayName = displayName ?? username });
         return answer.RootElement.GetProperty("token").GetString();
     }
+
+    /// <summary>A guide written through the API by an editor; its id.</summary>
+    public string Guide(string token, string title, string content) =>
+        Call(HttpMethod.Post, "/api/guides", new { title, content }, token).RootElement.GetProperty("id").GetString();
 
     public JsonDocument Call(HttpMethod method, string path, object body = null, string token = null) =>
         JsonDocument.Parse(Send(method, path, body, token).Content.ReadAsStringAsync().Result is { Length: > 0 } text ? text : "null");
