@@ -24,16 +24,14 @@ public static class Server
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(BuildInfo.DevServerUrl);
         var config = builder.Configuration;
         var editors = (config["editors"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var version = new
-        {
-            serverVersion = ServerVersion,
-            minimumClientVersion = config["minimum-client-version"] ?? "",
-            downloadUrl = config["download-url"] ?? "",
-            message = config["message"] ?? "",
-        };
         var release = Release.Publish(config["release-version"], config["release-key"]);
 
-        var store = new Store(editors);
+        var store = new Store(editors)
+        {
+            MinimumClientVersion = config["minimum-client-version"] ?? "",
+            DownloadUrl = config["download-url"] ?? "",
+            Message = config["message"] ?? "",
+        };
         builder.Services.AddSingleton(store);
         var app = builder.Build();
         var context = new Api(store);
@@ -45,17 +43,17 @@ public static class Server
             var path = http.Request.Path.Value ?? "";
             if (path.StartsWith("/api/", StringComparison.Ordinal) && path != "/api/version"
                 && http.Request.Headers.TryGetValue(AppVersion.HeaderName, out var client)
-                && AppVersion.IsUpdateRequired(client.ToString(), version.minimumClientVersion))
+                && AppVersion.IsUpdateRequired(client.ToString(), store.MinimumClientVersion))
             {
                 http.Response.StatusCode = StatusCodes.Status426UpgradeRequired;
-                await http.Response.WriteAsJsonAsync(version);
+                await http.Response.WriteAsJsonAsync(store.VersionInfo);
                 return;
             }
             await next(http);
         });
 
         app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
-        app.MapGet("/api/version", () => Results.Ok(version));
+        app.MapGet("/api/version", () => Results.Ok(store.VersionInfo));
         app.MapGet("/download/{file}", (string file) => release.TryGetValue(file, out var content)
             ? Results.Bytes(content.Bytes, content.Type, file)
             : Api.Error(404, "Fichier introuvable."));

@@ -63,6 +63,13 @@ public sealed class Store(IEnumerable<string> editors)
     public object Gate { get; } = new();
     /// <summary>The usernames that may edit the shared guides.</summary>
     public HashSet<string> Editors { get; } = new(editors, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>What /api/version announces; clients below the minimum get 426.</summary>
+    public string MinimumClientVersion { get; set; } = "";
+    public string DownloadUrl { get; set; } = "";
+    public string Message { get; set; } = "";
+
+    public object VersionInfo => new { serverVersion = Server.ServerVersion, minimumClientVersion = MinimumClientVersion, downloadUrl = DownloadUrl, message = Message };
     public List<User> Users { get; } = new();
     public Dictionary<string, User> Sessions { get; } = new();
     public List<Guide> Guides { get; } = new();
