@@ -20,7 +20,7 @@ public sealed class ChannelBuilds
         {
             ("Staging", new[] { "-p:CanevasChannel=staging", $"-p:CanevasServerUrl=http://127.0.0.1:{StagingPort}" }),
             ("Preview", new[] { "-p:CanevasChannel=preview", "-p:CanevasServerUrl=http://127.0.0.1:9", "-p:CanevasLabel=PR #7" }),
-            ("Production", new[] { "-p:CanevasChannel=production", "-p:CanevasServerUrl=https://canevas.example" }),
+            ("Production", new[] { "-p:CanevasChannel=production", "-p:CanevasServerUrl=http://127.0.0.1:9" }),
             ("Broken", new[] { "-p:CanevasChannel=production" }),
         };
         Parallel.ForEach(builds, build =>
