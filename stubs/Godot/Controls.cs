@@ -88,7 +88,6 @@ public partial class Control : CanvasItem
     public float OffsetTop { get; set; }
     public float OffsetBottom { get; set; }
 
-    public event Action FocusEntered { add => ConnectHandler("focus_entered", value); remove => DisconnectHandler("focus_entered", value); }
     public event Action FocusExited { add => ConnectHandler("focus_exited", value); remove => DisconnectHandler("focus_exited", value); }
     public event Action Resized { add => ConnectHandler("resized", value); remove => DisconnectHandler("resized", value); }
     public event GuiInputEventHandler GuiInput { add => ConnectHandler("gui_input", value); remove => DisconnectHandler("gui_input", value); }
@@ -103,17 +102,9 @@ public partial class Control : CanvasItem
         var previous = viewport.FocusOwner;
         viewport.FocusOwner = this;
         if (previous != null && IsInstanceValid(previous)) previous.Emit("focus_exited");
-        Emit("focus_entered");
     }
 
     public bool HasFocus() => GetViewport()?.FocusOwner == this;
-
-    public void ReleaseFocus()
-    {
-        if (!HasFocus()) return;
-        GetViewport().FocusOwner = null;
-        Emit("focus_exited");
-    }
 
     internal override void OnExitTree()
     {
@@ -231,7 +222,6 @@ public partial class OptionButton : Button
 
     public void Clear() { _items.Clear(); _selected = -1; }
     public string GetItemText(int idx) => _items[idx];
-    public void Select(int idx) => Selected = idx;
 }
 
 public partial class LineEdit : Control

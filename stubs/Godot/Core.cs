@@ -227,11 +227,8 @@ public static class Mathf
 {
     public static int Max(int a, int b) => Math.Max(a, b);
     public static float Max(float a, float b) => Math.Max(a, b);
-    public static double Max(double a, double b) => Math.Max(a, b);
     public static float Min(float a, float b) => Math.Min(a, b);
-    public static double Min(double a, double b) => Math.Min(a, b);
     public static float Round(float s) => MathF.Round(s);
-    public static double Round(double s) => Math.Round(s);
 }
 
 public struct Vector2

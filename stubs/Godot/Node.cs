@@ -17,12 +17,6 @@ public partial class Node : GodotObject
         public static readonly StringName QueueFree = "queue_free";
     }
 
-    public new class SignalName : GodotObject.SignalName
-    {
-        public static readonly StringName Ready = "ready";
-        public static readonly StringName TreeExiting = "tree_exiting";
-    }
-
     public enum InternalMode { Disabled, Front, Back }
 
     public const long NotificationEnterTree = 10;
@@ -52,8 +46,6 @@ public partial class Node : GodotObject
     public virtual void _ExitTree() { }
     public virtual void _Ready() { }
     public virtual void _Process(double delta) { }
-
-    public event Action Ready { add => ConnectHandler(SignalName.Ready, value); remove => DisconnectHandler(SignalName.Ready, value); }
 
     public SceneTree GetTree() => _tree;
     public bool IsInsideTree() => _tree != null;
@@ -164,7 +156,6 @@ public partial class Node : GodotObject
         _readyDone = true;
         Engine.Guard(_Ready);
         OnReady();
-        Emit(SignalName.Ready);
     }
 
     /// <summary>Built-in behaviour run once the node is ready (timers that start themselves).</summary>
@@ -173,7 +164,6 @@ public partial class Node : GodotObject
     internal void PropagateExitTree()
     {
         foreach (var child in _children.ToList()) child.PropagateExitTree();
-        Emit(SignalName.TreeExiting);
         Engine.Guard(_ExitTree);
         OnExitTree();
         _tree = null;
@@ -224,8 +214,6 @@ public partial class Node : GodotObject
         return node as T;
     }
 
-    public Node GetNode(NodePath path) => GetNode<Node>(path);
-
     internal Node ChildNamed(string name) => _children.FirstOrDefault(c => c._name == name);
 
     /// <summary>Puts another node in this one's place (same parent, index, name and children).</summary>
@@ -252,7 +240,7 @@ public partial class Node3D : Node { }
 
 public partial class Timer : Node
 {
-    public new class SignalName : Node.SignalName
+    public new class SignalName : GodotObject.SignalName
     {
         public static readonly StringName Timeout = "timeout";
     }
@@ -260,12 +248,10 @@ public partial class Timer : Node
     public double WaitTime { get; set; } = 1.0;
     public bool OneShot { get; set; }
     public bool Autostart { get; set; }
-    public double TimeLeft { get; private set; }
+    private double TimeLeft { get; set; }
     private bool _running;
 
     public event Action Timeout { add => ConnectHandler(SignalName.Timeout, value); remove => DisconnectHandler(SignalName.Timeout, value); }
-
-    public bool IsStopped() => !_running;
 
     public void Start(double timeSec = -1)
     {

@@ -17,13 +17,10 @@ public partial class Theme : Resource
     public int DefaultFontSize { get; set; } = -1;
 
     public void SetTypeVariation(StringName themeType, StringName baseType) => _variations[themeType] = baseType;
-    public bool IsTypeVariation(StringName themeType, StringName baseType) => _variations.TryGetValue(themeType, out var b) && b == baseType;
     public void SetColor(StringName name, StringName themeType, Color color) => _items[$"color/{themeType}/{name}"] = color;
-    public void SetConstant(StringName name, StringName themeType, int constant) => _items[$"constant/{themeType}/{name}"] = constant;
     public void SetFont(StringName name, StringName themeType, Font font) => _items[$"font/{themeType}/{name}"] = font;
     public void SetFontSize(StringName name, StringName themeType, int fontSize) => _items[$"font_size/{themeType}/{name}"] = fontSize;
     public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => _items[$"stylebox/{themeType}/{name}"] = texture;
-    public Color GetColor(StringName name, StringName themeType) => _items.TryGetValue($"color/{themeType}/{name}", out var c) ? (Color)c : Colors.Black;
 }
 
 public partial class StyleBox : Resource

@@ -24,8 +24,6 @@ public partial class PackedScene : Resource
         Declare?.Invoke(root);
         return root;
     }
-
-    public T Instantiate<T>() where T : class => Instantiate() as T;
 }
 
 public static partial class ResourceLoader

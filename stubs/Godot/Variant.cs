@@ -72,8 +72,6 @@ public readonly struct Variant : IEquatable<Variant>
         _ => 0,
     };
 
-    public int AsInt32() => (int)AsInt64();
-
     public double AsDouble() => _obj switch
     {
         double d => d,
@@ -96,7 +94,6 @@ public readonly struct Variant : IEquatable<Variant>
     public StringName AsStringName() => _obj as StringName ?? new StringName(AsString());
     public Dictionary AsGodotDictionary() => _obj as Dictionary ?? new Dictionary();
     public Array AsGodotArray() => _obj as Array ?? new Array();
-    public GodotObject AsGodotObject() => _obj as GodotObject;
 
     /// <summary>The value as a parameter of the given type (signal handlers, deferred calls).</summary>
     internal object ConvertTo(System.Type t)
@@ -129,10 +126,6 @@ public readonly struct Variant : IEquatable<Variant>
     public static implicit operator Variant(Color from) => new(from);
 
     public static explicit operator string(Variant from) => from.AsString();
-    public static explicit operator long(Variant from) => from.AsInt64();
-    public static explicit operator int(Variant from) => (int)from.AsInt64();
-    public static explicit operator bool(Variant from) => from.AsBool();
-    public static explicit operator double(Variant from) => from.AsDouble();
 
     public bool Equals(Variant other) => Equals(_obj, other._obj)
         || (_obj is long or double && other._obj is long or double && AsDouble() == other.AsDouble());

@@ -169,7 +169,6 @@ public partial class PopupMenu : Popup
     public void AddRadioCheckItem(string label, int id = -1, Key accel = Key.None) => Add(label, id, checkable: true);
     public void AddSeparator(string label = "", int id = -1) => Add(label, id, separator: true);
     public int GetItemIndex(int id) => _items.FindIndex(i => i.Id == id);
-    public int GetItemId(int index) => _items[index].Id;
     public string GetItemText(int index) => _items[index].Text;
     public bool IsItemChecked(int index) => _items[index].Checked;
     public void SetItemChecked(int index, bool @checked) => _items[index].Checked = @checked;
