@@ -416,9 +416,9 @@ public partial class AppState : Node
         Canvas = new InterviewCanvas();
         CurrentCanvasId = "";
         HasUnsavedChanges = false;
-        // Server-managed categories are replaced by the defaults so the next account does not see
-        // the previous one's categories.
-        Bank.Categories = JobCategorySettings.CreateDefault();
+        // The bank goes back to the referential's questions and default categories so the next
+        // account does not see the previous one's questions, wordings or categories.
+        Bank = new QuestionBank();
         ClearStoredToken();
         EmitSignal(SignalName.SessionChanged);
     }

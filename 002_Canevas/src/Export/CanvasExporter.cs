@@ -27,14 +27,14 @@ public static class CanvasExporter
         // The size argument is in half-points: 28 gives 14 pt, as 32 gives 16 pt for the company
         // title.
         Center(sb, "Entrevue", 28, bold: true);
-        sb.Append(@"\par");
+        sb.Append(@"\par ");
 
         // Canvas settings
         Line(sb, "NOM DU/DE LA CANDIDAT(E) : " + Fallback(c.CandidateName));
         Line(sb, "TITRE DU POSTE : " + Fallback(c.JobTitle));
         Line(sb, "ÉVALUATEUR(S) : " + Fallback(c.Evaluators));
         Line(sb, "DATE DE L'ENTREVUE : " + Fallback(c.InterviewDate));
-        sb.Append(@"\par");
+        sb.Append(@"\par ");
 
         // Context
         Heading1(sb, "Mise en contexte");
@@ -43,7 +43,7 @@ public static class CanvasExporter
         Heading2(sb, "Objectifs de l'entrevue");
         foreach (string pt in QuestionBank.Contexte.ObjectifsPoints) Bullet(sb, pt);
         Line(sb, "La rencontre est d'une durée d'environ 30 à 45 minutes. Une période de questions est prévue à la fin.");
-        sb.Append(@"\par");
+        sb.Append(@"\par ");
 
         // Sections
         Section(sb, c, SectionType.Introduction, "Questions d'introduction");
@@ -105,18 +105,18 @@ public static class CanvasExporter
         foreach (Question q in qs) Numbered(sb, q.Text);
     }
 
-    private static void Title(StringBuilder sb, string t, int half) => sb.Append(@"\qc\b\fs").Append(half).Append(' ').Append(E(t)).Append(@"\b0\fs22\ql\par");
-    private static void Center(StringBuilder sb, string t, int half, bool bold) => sb.Append(@"\qc").Append(bold ? @"\b" : "").Append(@"\fs").Append(half).Append(' ').Append(E(t)).Append(bold ? @"\b0" : "").Append(@"\fs22\ql\par");
-    private static void Heading1(StringBuilder sb, string t) => sb.Append(@"\b\fs28 ").Append(E(t)).Append(@"\b0\fs22\par");
-    private static void Heading2(StringBuilder sb, string t) => sb.Append(@"\b\fs24 ").Append(E(t)).Append(@"\b0\fs22\par");
-    private static void Bold(StringBuilder sb, string t) => sb.Append(@"\b ").Append(E(t)).Append(@"\b0\par");
-    private static void Line(StringBuilder sb, string t) => sb.Append(E(t)).Append(@"\par");
+    private static void Title(StringBuilder sb, string t, int half) => sb.Append(@"\qc\b\fs").Append(half).Append(' ').Append(E(t)).Append(@"\b0\fs22\par\ql ");
+    private static void Center(StringBuilder sb, string t, int half, bool bold) => sb.Append(@"\qc").Append(bold ? @"\b" : "").Append(@"\fs").Append(half).Append(' ').Append(E(t)).Append(bold ? @"\b0" : "").Append(@"\fs22\par\ql ");
+    private static void Heading1(StringBuilder sb, string t) => sb.Append(@"\b\fs28 ").Append(E(t)).Append(@"\b0\fs22\par ");
+    private static void Heading2(StringBuilder sb, string t) => sb.Append(@"\b\fs24 ").Append(E(t)).Append(@"\b0\fs22\par ");
+    private static void Bold(StringBuilder sb, string t) => sb.Append(@"\b ").Append(E(t)).Append(@"\b0\par ");
+    private static void Line(StringBuilder sb, string t) => sb.Append(E(t)).Append(@"\par ");
     /// <summary>
     /// \pntext supplies the visible bullet and tab as literal paragraph-number text, without a list
     /// definition.
     /// </summary>
-    private static void Bullet(StringBuilder sb, string t) => sb.Append(@"{\pntext\bullet\tab}").Append(E(t)).Append(@"\par");
-    private static void Numbered(StringBuilder sb, string t) => sb.Append(@"\tab ").Append(E(t)).Append(@"\par");
+    private static void Bullet(StringBuilder sb, string t) => sb.Append(@"{\pntext\bullet\tab}").Append(E(t)).Append(@"\par ");
+    private static void Numbered(StringBuilder sb, string t) => sb.Append(@"\tab ").Append(E(t)).Append(@"\par ");
 
     /// <summary>Escapes special RTF characters.</summary>
     private static string E(string? s)

@@ -2,6 +2,9 @@ using Canevas.Core;
 using Canevas.Export;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Canevas.Tests.Library;
@@ -11,7 +14,8 @@ public class ExportTests
     [Fact]
     public void Rtf_holds_every_section_escapes_text_and_the_scored_sheet()
     {
-        var rtf = CanvasExporter.ToRtf(Samples.Full());
+        var canvas = Samples.Full();
+        var rtf = CanvasExporter.ToRtf(canvas);
         Assert.StartsWith(@"{\rtf1", rtf);
         var bare = rtf.Replace(@"\\", "").Replace(@"\{", "").Replace(@"\}", "");
         Assert.Equal(bare.Count(ch => ch == '{'), bare.Count(ch => ch == '}'));
@@ -21,6 +25,18 @@ public class ExportTests
         Assert.Contains(@"\u9746? 4", rtf);
         Assert.Contains(@"Tr\u232?s claire", rtf);
         Assert.Contains("Communication", rtf);
+
+        // Read back as an RTF reader does: one entry per paragraph, "^" marking a centred one.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        var paragraphs = Regex.Matches(RtfPipe.Rtf.ToHtml(rtf), "<p style=\"([^\"]*)\">(.*?)</p>")
+            .Select(m => (m.Groups[1].Value.Contains("text-align:center") ? "^" : "")
+                + WebUtility.HtmlDecode(Regex.Replace(m.Groups[2].Value, "<[^>]+>", "")).Replace('\u00A0', ' '))
+            .ToList();
+        Assert.Equal(new[] { "^GROUPE EXEMPLE", "^Entrevue", "", "NOM DU/DE LA CANDIDAT(E) : Julie Gagnon", "TITRE DU POSTE : Analyste" }, paragraphs.Take(5));
+        var lines = EvaluationSheet.Build(canvas).Select(item => item.Text)
+            .Concat(new[] { "La rencontre est d'une durée d'environ 30 à 45 minutes. Une période de questions est prévue à la fin.", "Appréciation générale", "Bonne candidate" });
+        foreach (var line in lines)
+            Assert.Contains(line, paragraphs);
     }
 
     [Fact]

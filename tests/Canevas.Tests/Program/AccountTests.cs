@@ -1,3 +1,5 @@
+using Canevas.Core;
+using Canevas.Data;
 using Godot;
 using Xunit;
 
@@ -133,15 +135,28 @@ public class AccountTests
     }
 
     [Fact]
-    public void Logout_from_the_account_menu_returns_to_login()
+    public void Logout_from_the_account_menu_returns_to_login_and_the_next_account_gets_only_its_questions()
     {
         using var server = new TestServer();
-        server.Register("alice");
+        var alice = server.Register("alice");
+        server.Register("paul");
+        var builtIn = new QuestionBank().BySection(SectionType.Introduction).First();
+        server.Send(HttpMethod.Post, "/api/questions", new { text = "Quels logiciels comptables maîtrisez-vous ?", section = (int)SectionType.Personnalisee }, alice);
+        server.Send(HttpMethod.Put, "/api/questions/" + builtIn.Id, new { text = "Formulation d'alice", section = (int)SectionType.Introduction }, alice);
         using var run = Running.Dev(server.Url).SignIn("alice");
+        var texts = () => AppState.Instance.Bank.All.Select(q => q.Text).ToList();
+        run.Until(() => texts().Contains("Quels logiciels comptables maîtrisez-vous ?") && texts().Contains("Formulation d'alice"), "alice's questions");
+
         run.One<MenuButton>().GetPopup().EmitSignal("id_pressed", 2);
         run.Until(() => run.One<Login>() != null, "login page");
         Assert.False(run.Named<PanelContainer>("Sidebar").Visible);
         Assert.Equal("", File.ReadAllText(run.UserFile("session.dat")));
+
+        run.SignIn("paul");
+        run.Frames(5);
+        Assert.DoesNotContain("Quels logiciels comptables maîtrisez-vous ?", texts());
+        Assert.Contains(builtIn.Text, texts());
+        Assert.DoesNotContain("Formulation d'alice", texts());
     }
 
     [Fact]
