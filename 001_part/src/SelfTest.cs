@@ -245,6 +245,7 @@ public partial class SelfTest : Node
 			{
 				GD.PrintErr("CANEVAS_TOUR_ERROR identifiants absents " +
 					"(CANEVAS_TOUR_USER, CANEVAS_TOUR_PASSWORD)");
+				state.SetThemeMode(original);
 				GetTree().Quit(1);
 				return;
 			}
@@ -256,6 +257,7 @@ public partial class SelfTest : Node
 			if (!state.IsLoggedIn)
 			{
 				GD.PrintErr("CANEVAS_TOUR_ERROR connexion refusée");
+				state.SetThemeMode(original);
 				GetTree().Quit(1);
 				return;
 			}

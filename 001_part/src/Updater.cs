@@ -6,7 +6,8 @@ using Canevas.Update;
 using Godot;
 
 /// <summary>
-/// Mise à jour en place (builds hors production) : l'enveloppe signée du canal est lue sur le serveur
+/// Mise à jour en place (écran « Mise à jour requise » des builds hors production, et
+/// <c>--auto-update</c> sur tout build) : l'enveloppe signée du canal est lue sur le serveur
 /// du build et vérifiée (<see cref="UpdateValidator"/>), l'installateur est téléchargé et contrôlé
 /// (taille, SHA-256), puis lancé ; l'application se ferme alors pour le laisser travailler.
 /// Tant que la version exigée n'est pas publiée, la vérification est reprise quelques secondes plus tard.

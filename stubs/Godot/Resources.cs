@@ -104,7 +104,8 @@ public partial class Image : Resource
 
     private Error Load(byte[] buffer)
     {
-        var bitmap = buffer == null || buffer.Length == 0 ? null : SKBitmap.Decode(buffer);
+        using var codec = buffer == null || buffer.Length == 0 ? null : SKCodec.Create(new MemoryStream(buffer));
+        var bitmap = codec == null ? null : SKBitmap.Decode(codec);
         if (bitmap == null) return Error.FileCorrupt;
         _bitmap = bitmap;
         return Error.Ok;

@@ -227,6 +227,9 @@ public class CanevasTests : IDisposable
         Type(N<LineEdit>("CompanyEdit"), "Groupe Exemple");
         var dir = Directory.CreateTempSubdirectory("export-").FullName;
         var logo = Path.Combine(dir, "logo.png");
+        File.WriteAllText(logo, "pas une image");
+        N<FileDialog>("LogoDialog").EmitSignal("file_selected", logo);
+        Assert.Equal(("", "Image illisible ou format non supporté."), (State.Canvas.LogoBase64, Status));
         Running.Png(1200, 300, logo);
         N<FileDialog>("LogoDialog").EmitSignal("file_selected", logo);
         Assert.Equal((600, 150, "Logo ajouté."), (State.Canvas.LogoWidth, State.Canvas.LogoHeight, Status));

@@ -147,6 +147,12 @@ public class ShellTests
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(png)[..4]);
 
         var tour = Path.Combine(Path.GetDirectoryName(png), "tour");
+        using (var refused = Running.Dev(server.Url, "--visual-tour=" + tour))
+        {
+            refused.Until(() => refused.Tree.QuitRequested, "tour stopped without credentials", 60);
+            Assert.Equal(1, refused.Tree.ExitCode);
+            Assert.Contains("theme=\"system\"", File.ReadAllText(refused.UserFile("preferences.cfg")));
+        }
         Environment.SetEnvironmentVariable("CANEVAS_TOUR_USER", "alice");
         Environment.SetEnvironmentVariable("CANEVAS_TOUR_PASSWORD", "motdepasse1");
         Environment.SetEnvironmentVariable("CANEVAS_TOUR_SAMPLE", "1");
