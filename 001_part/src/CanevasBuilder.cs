@@ -1126,11 +1126,13 @@ public partial class CanevasBuilder : Control
         // The revision is read before the request, so MarkCanvasSaved records the state that was
         // serialized. Edits made while the request is in flight stay counted as unsaved.
         int revision = AppState.Instance.CanvasRevision;
+        var sent = Model;
         ApiClient.Instance.SaveCanvas(AppState.Instance.CurrentCanvasId, title, data, (ok, id) =>
         {
             // The saved state is recorded even if the builder is gone by the time the callback
-            // runs; only the status update depends on the node still being valid.
-            if (ok)
+            // runs; only the status update depends on the node still being valid. A canvas reset,
+            // loaded or replaced meanwhile is another document and keeps its own id and draft.
+            if (ok && AppState.Instance.Canvas == sent)
                 AppState.Instance.MarkCanvasSaved(id, revision);
             if (!GodotObject.IsInstanceValid(this)) return;
             _status.Text = ok ? "Canevas enregistré : " + title
@@ -1192,13 +1194,14 @@ public partial class CanevasBuilder : Control
 
         string id = _renameId;
         // The index and id are copied now because _renameIndex and _renameId can change before the
-        // server answers.
+        // server answers; the answer finds the row again from the id.
         int idx = _renameIndex;
         ApiClient.Instance.RenameCanvas(id, title, ok =>
         {
             if (!GodotObject.IsInstanceValid(this)) return;
-            // The list may have been cleared or refilled while the rename was in flight, so the
-            // index is checked against the current item count.
+            // The list may have been cleared, refilled or shortened by a delete while the rename
+            // was in flight, so the row is looked up again by its id.
+            idx = _loadedIds.IndexOf(id);
             if (ok && idx >= 0 && idx < _loadList.ItemCount)
             {
                 _loadList.SetItemText(idx, title);
@@ -1231,10 +1234,15 @@ public partial class CanevasBuilder : Control
                 _status.Text = "Échec de la suppression du canevas.";
                 return;
             }
-            // The list row and _loadedIds are removed at the same index so that row i keeps
-            // matching id i.
-            _loadList.RemoveItem(idx);
-            _loadedIds.RemoveAt(idx);
+            // The row is looked up by id, as other deletes or a reload may have moved it while
+            // the request was in flight. The list row and _loadedIds are removed at the same
+            // index so that row i keeps matching id i.
+            idx = _loadedIds.IndexOf(id);
+            if (idx >= 0)
+            {
+                _loadList.RemoveItem(idx);
+                _loadedIds.RemoveAt(idx);
+            }
             _status.Text = "Canevas supprimé.";
         });
     }

@@ -111,10 +111,6 @@ public partial class ComparisonDialog : AcceptDialog
                 .Where(d => d.ContainsKey("id") && d["id"].AsString() != openId)
                 .Select(d => d["id"].AsString())
                 .ToList();
-            if (!ok)
-            {
-                _status.Text = "Serveur injoignable : seul le canevas ouvert est disponible.";
-            }
             // Counts outstanding loads. The list is shown only once, after the last response,
             // whichever order the responses arrive in.
             int pending = ids.Count;
@@ -123,6 +119,11 @@ public partial class ComparisonDialog : AcceptDialog
                 // With no other saved forms, no load callback would ever run, so the list is shown
                 // right away.
                 ShowChoices(loaded);
+                // Set after ShowChoices, which writes its own status, so the notice stays visible.
+                if (!ok)
+                {
+                    _status.Text = "Serveur injoignable : seul le canevas ouvert est disponible.";
+                }
                 return;
             }
 

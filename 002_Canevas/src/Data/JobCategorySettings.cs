@@ -187,6 +187,8 @@ public sealed class JobCategorySettings
             if (s._categories.Count >= MaxCategories) break;
             s._categories.Add(Clean(name));
         }
+        // No valid category left: the caller falls back to the default settings.
+        if (s._categories.Count == 0) return null;
         if (root["competences"] is JsonObject competences)
             foreach (var (competence, node) in competences)
                 s.SetCategories(competence, Strings(node));

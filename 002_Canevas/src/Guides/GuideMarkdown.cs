@@ -55,10 +55,10 @@ public static class GuideMarkdown
 
     private static readonly Regex Numbered = new(@"^\s*(\d{1,3})[.)]\s+(.*)$", RegexOptions.CultureInvariant);
     private static readonly Regex Bullet = new(@"^\s*[-*•]\s+(.*)$", RegexOptions.CultureInvariant);
-    // A closing « # » run is dropped: « ## Title ## » is heading text "Title".
-    // A « #tag » first on a line is no heading, as the opening run needs
-    // whitespace after it.
-    private static readonly Regex Heading = new(@"^(#{1,3})\s+(.*?)\s*#*\s*$", RegexOptions.CultureInvariant);
+    // A closing « # » run after a space is dropped: « ## Title ## » is heading
+    // text "Title", while « ## C# » keeps its hash. A « #tag » first on a line
+    // is no heading, as the opening run needs whitespace after it.
+    private static readonly Regex Heading = new(@"^(#{1,3})\s+(.*?)(?:\s+#+)?\s*$", RegexOptions.CultureInvariant);
     private static readonly Regex Quote = new(@"^\s*>\s?(.*)$", RegexOptions.CultureInvariant);
     private static readonly Regex HexColor = new(@"^#[0-9a-fA-F]{6}$", RegexOptions.CultureInvariant);
     // Backslash escapes: a backslash before any of these is shown without it,

@@ -218,6 +218,23 @@ public class CanevasTests : IDisposable
         _run.Until(() => Status == "Canevas supprimé.", "deleted");
         Assert.Equal(0, ServerGet("/api/canvas").GetArrayLength());
         Assert.Equal(("", true), (State.CurrentCanvasId, State.HasUnsavedChanges));
+
+        // A save answered after a reset does not give its id to the new blank canvas.
+        Press("SaveBtn");
+        Press("ResetBtn");
+        _run.One<ConfirmationDialog>(d => d.Title == "Nouveau canevas" && d.Visible).GetOkButton().EmitSignal(BaseButton.SignalName.Pressed);
+        _run.Until(() => Status.StartsWith("Canevas enregistré"), "save answered after the reset");
+        Assert.Equal(("", 0), (State.CurrentCanvasId, State.Canvas.Count));
+
+        // Two deletes in flight at once each remove their own row.
+        SaveOnServer("Ana", "Analyste", 4);
+        Press("LoadBtn");
+        _run.Until(() => list.ItemCount == 2, "two saved canvases listed");
+        list.Select(0);
+        Press("DeleteBtn");
+        list.Select(1);
+        Press("DeleteBtn");
+        _run.Until(() => list.ItemCount == 0 && ServerGet("/api/canvas").GetArrayLength() == 0, "both rows and canvases deleted");
     }
 
     [Fact]
