@@ -1193,15 +1193,13 @@ public partial class CanevasBuilder : Control
         if (string.IsNullOrEmpty(title) || _renameIndex < 0) return;
 
         string id = _renameId;
-        // The index and id are copied now because _renameIndex and _renameId can change before the
-        // server answers; the answer finds the row again from the id.
-        int idx = _renameIndex;
+        // The id is copied now because _renameId can change before the server answers.
         ApiClient.Instance.RenameCanvas(id, title, ok =>
         {
             if (!GodotObject.IsInstanceValid(this)) return;
             // The list may have been cleared, refilled or shortened by a delete while the rename
             // was in flight, so the row is looked up again by its id.
-            idx = _loadedIds.IndexOf(id);
+            int idx = _loadedIds.IndexOf(id);
             if (ok && idx >= 0 && idx < _loadList.ItemCount)
             {
                 _loadList.SetItemText(idx, title);
