@@ -26,7 +26,7 @@ public sealed class ChannelBuilds
         Parallel.ForEach(builds, build =>
         {
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Root, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { "build", "001_part/Canevas.csproj", "--no-restore", "-c", build.Configuration, "-p:Version=1.0.0", "--disable-build-servers", "-nodeReuse:false" }.Concat(build.Properties))
+            foreach (var arg in new[] { "build", "Canevas/Canevas.csproj", "--no-restore", "-c", build.Configuration, "-p:Version=1.0.0", "--disable-build-servers", "-nodeReuse:false" }.Concat(build.Properties))
                 start.ArgumentList.Add(arg);
             using var process = Process.Start(start);
             var output = process.StandardOutput.ReadToEndAsync();
@@ -45,7 +45,7 @@ public sealed class ChannelBuilds
     /// <summary>The build's program, booted in a load context of its own.</summary>
     public object Boot(string configuration, params string[] args)
     {
-        var main = Path.Combine(Root, "001_part", "bin", configuration, "net10.0", "Canevas.dll");
+        var main = Path.Combine(Root, "Canevas", "bin", configuration, "net10.0", "Canevas.dll");
         var assembly = new BuildContext(main).LoadFromAssemblyPath(main);
         return assembly.GetType("Start").GetMethod("Boot").Invoke(null, new object[] { args });
     }

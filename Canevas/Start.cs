@@ -6,7 +6,7 @@ using Godot;
 /// The start: what the Godot engine does with this project. It registers the scenes (their root's
 /// script), adds the autoloads AppState then ApiClient to the root, then the main scene App, and runs
 /// the main loop until a quit, whose code is the exit code. The arguments are the user arguments
-/// (<c>dotnet run --project 001_part -- --build-info</c>).
+/// (<c>dotnet run --project Canevas -- --build-info</c>).
 /// </summary>
 public static class Start
 {
