@@ -237,13 +237,13 @@ public partial class ComparisonDialog : AcceptDialog
             _status.Text = "Cochez au moins un candidat.";
             return;
         }
-        var group = CandidateComparison.Build(selected);
+        var comparison = CandidateComparison.Build(selected);
 
         _showingTable = true;
         _back.Show();
         OkButtonText = "Fermer";
         Clear();
-        _status.Text = group.Rows.Count == 0
+        _status.Text = comparison.Rows.Count == 0
             ? "Ces canevas ne contiennent aucune question par compétence."
             : "Cotes de 1 à 5 (— = non cotée ou compétence absente du canevas). La meilleure cote de chaque ligne est en vert.";
 
@@ -261,7 +261,7 @@ public partial class ComparisonDialog : AcceptDialog
         }
 
         string lastFamily = null;
-        foreach (var row in group.Rows)
+        foreach (var row in comparison.Rows)
         {
             // Rows are expected grouped by family. A header row is inserted whenever the family
             // changes.
@@ -300,7 +300,7 @@ public partial class ComparisonDialog : AcceptDialog
         var avgLabel = Cell("Moyenne", true);
         avgLabel.HorizontalAlignment = HorizontalAlignment.Left;
         grid.AddChild(avgLabel);
-        foreach (var summary in group.Summaries)
+        foreach (var summary in comparison.Summaries)
         {
             // Averages use one decimal in French-Canadian format, for example 3.5 shown as "3,5".
             // A missing average shows "—".

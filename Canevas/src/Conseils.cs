@@ -1033,8 +1033,8 @@ public partial class Conseils : Control
             GuideImageCache.Put(id, image);
 
             // L'image seule sur sa ligne : légendable et alignable par la suite.
-            var column = _textEdit.GetCaretLine();
-            var line = _textEdit.GetLine(column);
+            var caretLine = _textEdit.GetCaretLine();
+            var line = _textEdit.GetLine(caretLine);
             // A non-empty current line is never split. The image goes on a fresh line after it, so
             // the markup stays alone on its line, which is the only case TryParse recognises.
             var newBlock = line.Trim().Length > 0;

@@ -144,16 +144,16 @@ public partial class GuideHistoryDialog : AcceptDialog
         }
         // Captures the shown revision now, so a selection change while the confirmation is open
         // does not change which version gets restored.
-        GuideRevisionInfo version = _shown;
-        Conseils.Confirm(this, "Restaurer la version " + version.Version,
-            $"Le guide reprendra le titre et le texte de la version {version.Version} pour tous les utilisateurs.\n"
+        GuideRevisionInfo revision = _shown;
+        Conseils.Confirm(this, "Restaurer la version " + revision.Version,
+            $"Le guide reprendra le titre et le texte de la version {revision.Version} pour tous les utilisateurs.\n"
             + $"La version actuelle ({_guide.Version}) reste dans l'historique.",
             "Restaurer", () =>
             {
                 _restore.Disabled = true;
                 // The guide's current version is sent as well, presumably so the server can refuse
                 // if the guide changed since this dialog opened.
-                ApiClient.Instance.RestoreGuideRevision(_guide.Id, version.Version, _guide.Version, (code, body) =>
+                ApiClient.Instance.RestoreGuideRevision(_guide.Id, revision.Version, _guide.Version, (code, body) =>
                 {
                     if (!GodotObject.IsInstanceValid(this))
                     {

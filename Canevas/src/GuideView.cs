@@ -64,13 +64,13 @@ public static class GuideView
             {
                 // A beside image defaults to 40 percent, leaving the text column 60.
                 int pct = image.WidthPercent ?? 40;
-                bool on_right = image.Align == ImageAlign.Right;
+                bool onRight = image.Align == ImageAlign.Right;
                 rtl.PushTable(2);
                 // Expand ratios are set by column index, so with the image on the right column 1
                 // takes the image share.
-                rtl.SetTableColumnExpand(on_right ? 1 : 0, true, pct);
-                rtl.SetTableColumnExpand(on_right ? 0 : 1, true, 100 - pct);
-                if (on_right)
+                rtl.SetTableColumnExpand(onRight ? 1 : 0, true, pct);
+                rtl.SetTableColumnExpand(onRight ? 0 : 1, true, 100 - pct);
+                if (onRight)
                 {
                     rtl.PushCell();
                     rtl.SetCellPadding(new Rect2(0, 0, 12, 0));
@@ -82,7 +82,7 @@ public static class GuideView
                 // 460 width and 40 percent the image gets 177.6.
                 AddImage(rtl, markdown, image, (width - 16) * pct / 100);
                 rtl.Pop();
-                if (!on_right)
+                if (!onRight)
                 {
                     rtl.PushCell();
                     rtl.SetCellPadding(new Rect2(12, 0, 0, 0));

@@ -27,13 +27,13 @@ public static class InstalledCopyLauncher
         // lookup below exists only on Windows.
         if (OS.GetCmdlineUserArgs().Length != 0 || !OperatingSystem.IsWindows()) return false;
 
-        string install_location, version;
+        string installLocation, version;
         try
         {
             using RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + InstalledCopy.UninstallKeyName(build.Channel));
             // No uninstall entry for this channel means nothing is installed, so this copy runs.
             if (key == null) return false;
-            install_location = key.GetValue("InstallLocation") as string;
+            installLocation = key.GetValue("InstallLocation") as string;
             version = key.GetValue("DisplayVersion") as string;
         }
         catch (Exception error) when (error is SecurityException or UnauthorizedAccessException or IOException)
@@ -43,7 +43,7 @@ public static class InstalledCopyLauncher
 
         // A null target covers every case where this copy should keep running, such as an older
         // install or missing files; File.Exists is passed in to perform the file check.
-        string target = InstalledCopy.RedirectTarget(Environment.ProcessPath, build.Version, install_location, version, File.Exists);
+        string target = InstalledCopy.RedirectTarget(Environment.ProcessPath, build.Version, installLocation, version, File.Exists);
         if (target == null) return false;
 
         try

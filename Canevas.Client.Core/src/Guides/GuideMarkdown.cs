@@ -96,7 +96,7 @@ public static class GuideMarkdown
         if (quoteColor == null || !HexColor.IsMatch(quoteColor))
             throw new ArgumentException("Couleur attendue au format #rrggbb.", nameof(quoteColor));
         var segments = new List<GuideSegment>();
-        var S = new StringBuilder();
+        var text = new StringBuilder();
         var blocks = Parse(markdown);
         for (var i = 0; i < blocks.Count; i++)
         {
@@ -105,8 +105,8 @@ public static class GuideMarkdown
             {
                 // The text gathered so far is flushed first, keeping the images in reading order
                 // between text segments.
-                if (S.Length > 0) segments.Add(GuideSegment.Text(S.ToString()));
-                S.Clear();
+                if (text.Length > 0) segments.Add(GuideSegment.Text(text.ToString()));
+                text.Clear();
                 string beside = null;
                 // Only a flowing text block can sit beside an image; a heading or another image
                 // after it is laid out below as usual.
@@ -119,11 +119,11 @@ public static class GuideMarkdown
             {
                 // A text segment that follows an image starts with a blank-line separator, like
                 // any block after the first.
-                if (S.Length > 0 || segments.Count > 0) S.Append("\n\n");
-                S.Append(RenderBlock(b, quoteColor));
+                if (text.Length > 0 || segments.Count > 0) text.Append("\n\n");
+                text.Append(RenderBlock(b, quoteColor));
             }
         }
-        if (S.Length > 0) segments.Add(GuideSegment.Text(S.ToString()));
+        if (text.Length > 0) segments.Add(GuideSegment.Text(text.ToString()));
         return segments;
     }
 
