@@ -358,7 +358,7 @@ public partial class App : Control
             }
             else if (id >= ThemeItemBase)
             {
-                var mode = (Canevas.Ui.ThemeMode)(int)(id - ThemeItemBase);
+                var mode = (Canevas.Ui.ThemeMode)(id - ThemeItemBase);
                 foreach (var other in Canevas.Ui.ThemePreference.All)
                 {
                     // The items are checked by hand, so only one radio item shows as checked

@@ -646,8 +646,8 @@ public partial class AppState : Node
                     Bank.Upsert(
                         d["id"].AsString(),
                         d.ContainsKey("text") ? d["text"].AsString() : "",
-                        d.ContainsKey("section") ? (SectionType)(int)d["section"].AsInt64() : SectionType.Competence,
-                        d.ContainsKey("competence") ? (CompetenceType)(int)d["competence"].AsInt64() : CompetenceType.SavoirFaire,
+                        d.ContainsKey("section") ? (SectionType)d["section"].AsInt64() : SectionType.Competence,
+                        d.ContainsKey("competence") ? (CompetenceType)d["competence"].AsInt64() : CompetenceType.SavoirFaire,
                         d.ContainsKey("competenceName") ? d["competenceName"].AsString() : "",
                         d.ContainsKey("family") ? d["family"].AsString() : "");
                 }

@@ -15,10 +15,6 @@ using Godot.Collections;
 public partial class CanevasBuilder : Control
 {
     private RichTextLabel _preview;
-    private Button _customBtn;
-    private Button _resetBtn;
-    private Button _saveBtn;
-    private Button _loadBtn;
     private Label _status;
     private AcceptDialog _customDialog;
     private FileDialog _saveDialog;

@@ -129,8 +129,7 @@ public partial class ComparisonDialog : AcceptDialog
 
             foreach (string id in ids)
             {
-                string loadedId = id;
-                ApiClient.Instance.LoadCanvas(loadedId, (bool loadedOk, Godot.Collections.Dictionary dict) =>
+                ApiClient.Instance.LoadCanvas(id, (bool loadedOk, Godot.Collections.Dictionary dict) =>
                 {
                     if (!GodotObject.IsInstanceValid(this))
                     {
@@ -148,7 +147,7 @@ public partial class ComparisonDialog : AcceptDialog
                         {
                             canvas.CanvasName = title;
                         }
-                        loaded.Add(new ComparedCandidate(loadedId,
+                        loaded.Add(new ComparedCandidate(id,
                             CandidateComparison.LabelFor(canvas, title), canvas));
                     }
                     // Runs on every response, including failures, so that three requests with one
@@ -292,7 +291,7 @@ public partial class ComparisonDialog : AcceptDialog
                 // highlighted when fewer than two candidates are rated on the row, so a lone score
                 // isn't shown as a win.
                 grid.AddChild(Cell(score?.ToString() ?? "—", false,
-                    score == best && row.Scores.Count(s => s.HasValue) > 1 ? ThemeFactory.Success : (Color?)null,
+                    score == best && row.Scores.Count(s => s.HasValue) > 1 ? ThemeFactory.Success : null,
                     Referentiel.Current.ScaleLabel(score)));
             }
         }

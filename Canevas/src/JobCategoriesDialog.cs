@@ -139,11 +139,10 @@ public partial class JobCategoriesDialog : AcceptDialog
       };
       // The name at build time is kept as the rename key, since the field text changes while the
       // user types.
-      var original = name;
-      edit.TextSubmitted += _ => CommitRename(edit, original);
+      edit.TextSubmitted += _ => CommitRename(edit, name);
       // quitter le champ sans avoir appuyé sur Entrée renomme aussi
-      edit.FocusExited += () => CommitRename(edit, original);
-      _nameEdits.Add((edit, original));
+      edit.FocusExited += () => CommitRename(edit, name);
+      _nameEdits.Add((edit, name));
       row.AddChild(edit);
 
       row.AddChild(new Label
@@ -155,7 +154,7 @@ public partial class JobCategoriesDialog : AcceptDialog
         ThemeTypeVariation = "MutedLabel"
       });
 
-      var del = UiKit.IconButton("\uE74D", $"Supprimer la catégorie « {name} »", () => ConfirmRemove(original));
+      var del = UiKit.IconButton("\uE74D", $"Supprimer la catégorie « {name} »", () => ConfirmRemove(name));
       del.AddThemeColorOverride("font_color", ThemeFactory.Danger);
       del.AddThemeColorOverride("font_hover_color", ThemeFactory.Danger);
       row.AddChild(del);
@@ -246,20 +245,16 @@ public partial class JobCategoriesDialog : AcceptDialog
           SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter,
           TooltipText = $"{c.Name} — {category}"
         };
-        // Copies taken per iteration so each checkbox handler keeps its own category and
-        // competence.
-        var cat = category;
-        var comp = c.Key;
         box.Toggled += on =>
         {
           // The set is read again at toggle time rather than using assigned, so earlier toggles on
           // the same row are kept.
-          var set = _working.CategoriesOf(comp);
+          var set = _working.CategoriesOf(c.Key);
           if (on)
-            set.Add(cat);
+            set.Add(category);
           else
-            set.Remove(cat);
-          _working.SetCategories(comp, set);
+            set.Remove(category);
+          _working.SetCategories(c.Key, set);
           // Counts are updated in place because a full rebuild would lose the scroll position.
           RefreshCounts();
         };

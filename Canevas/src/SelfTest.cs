@@ -360,7 +360,7 @@ public partial class SelfTest : Node
 						.OfType<CanevasBuilder>().FirstOrDefault();
 					// Only a TabContainer with exactly two tabs is taken to be the edit/evaluation
 					// pair. Without one, that capture is skipped.
-					var tabs = (builder as Node)?.FindChildren("*", "TabContainer", true, false)
+					var tabs = builder?.FindChildren("*", "TabContainer", true, false)
 						.OfType<TabContainer>().FirstOrDefault(t => t.GetTabCount() == 2);
 					// Le second onglet (évaluation) est capturé, puis on revient au premier.
 					if (tabs is not null) { tabs.CurrentTab = 1; await Snap($"3b-evaluation-{palette}", 0.6); tabs.CurrentTab = 0; }
@@ -372,7 +372,7 @@ public partial class SelfTest : Node
 
 						// On émet « confirmed » pour afficher le tableau, puis on
 						// capture et ferme la fenêtre.
-						foreach (var cmp in ((Node)builder).FindChildren("*", "AcceptDialog", true, false)
+						foreach (var cmp in builder.FindChildren("*", "AcceptDialog", true, false)
 							.OfType<ComparisonDialog>())
 						{
 							// Each comparison dialog is confirmed, captured, then freed, one after
