@@ -76,7 +76,7 @@ public partial class ApiClient : Node
 			onDone?.Invoke(finalCode, bytes);
 		};
 
-		var headers = new List<string> { "Content-Type: application/json", "X-Canevas-Client-Version: " + AppState.Build.Version };
+		var headers = new List<string> { "Content-Type: application/json", AppVersion.HeaderName + ": " + AppState.Build.Version };
 		if (auth && !string.IsNullOrEmpty(AppState.Instance.Token)) headers.Add("Authorization: Bearer " + AppState.Instance.Token);
 
 		var url = BaseUrl + path;

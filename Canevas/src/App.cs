@@ -1,5 +1,6 @@
 using System.Linq;
 using Canevas.Core;
+using Canevas.Ui;
 using Godot;
 
 /// <summary>
@@ -93,7 +94,7 @@ public partial class App : Control
         // Order matters: the palette is selected first, then the root theme is built from it. The
         // sidebar is rebuilt last because its overrides read ThemeFactory colours directly rather
         // than through the root theme.
-        ThemeFactory.Use(Canevas.Ui.Palette.For(AppState.Instance.IsDarkTheme));
+        ThemeFactory.Use(Palette.For(AppState.Instance.IsDarkTheme));
         GetTree().Root.Theme = ThemeFactory.Build();
         Godot.RenderingServer.SetDefaultClearColor(ThemeFactory.Page);
         BuildSidebar();
@@ -119,10 +120,10 @@ public partial class App : Control
 
     private static readonly (string Scene, string Icon, string Text)[] NavItems =
     {
-        (HomeScene, "\uE80F", "Accueil"),
-        (ConseilsScene, "\uE82D", "Conseils et astuces"),
-        (CanevasScene, "\uE8A5", "Canevas d'entrevue"),
-        (PlanificationScene, "\uE716", "Main-d'œuvre"),
+        (HomeScene, Icons.Home, "Accueil"),
+        (ConseilsScene, Icons.Guides, "Conseils et astuces"),
+        (CanevasScene, Icons.Canvas, "Canevas d'entrevue"),
+        (PlanificationScene, Icons.People, "Main-d'œuvre"),
     };
 
     /// <summary>
@@ -308,7 +309,7 @@ public partial class App : Control
 
         var avatar = new PanelContainer() { CustomMinimumSize = new Vector2(34, 34), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, MouseFilter = Control.MouseFilterEnum.Ignore };
         avatar.AddThemeStyleboxOverride("panel", ThemeFactory.Flat(ThemeFactory.SidebarActive, ThemeFactory.SidebarActive, 17, 0, 0, 0));
-        var initials = new Label() { Text = Canevas.Ui.UiText.Initials(state.CurrentUser), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, MouseFilter = Control.MouseFilterEnum.Ignore };
+        var initials = new Label() { Text = UiText.Initials(state.CurrentUser), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, MouseFilter = Control.MouseFilterEnum.Ignore };
         initials.AddThemeFontOverride("font", ThemeFactory.Semibold);
         initials.AddThemeFontSizeOverride("font_size", 13);
         initials.AddThemeColorOverride("font_color", ThemeFactory.SidebarActiveText);
@@ -328,24 +329,24 @@ public partial class App : Control
         text.AddChild(tagline);
         row.AddChild(text);
 
-        var chevron = new Label() { Text = "\uE70E", VerticalAlignment = VerticalAlignment.Center, SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, MouseFilter = Control.MouseFilterEnum.Ignore };
+        var chevron = new Label() { Text = Icons.Up, VerticalAlignment = VerticalAlignment.Center, SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, MouseFilter = Control.MouseFilterEnum.Ignore };
         chevron.AddThemeFontSizeOverride("font_size", 11);
         chevron.AddThemeColorOverride("font_color", ThemeFactory.SidebarMuted);
         row.AddChild(chevron);
 
         var popup = menu.GetPopup();
         popup.AddSeparator("Thème");
-        foreach (var mode in Canevas.Ui.ThemePreference.All)
+        foreach (var mode in ThemePreference.All)
         {
             int id = ThemeItemBase + (int)mode;
-            popup.AddRadioCheckItem(Canevas.Ui.ThemePreference.Label(mode), id);
+            popup.AddRadioCheckItem(ThemePreference.Label(mode), id);
             // SetItemChecked takes an index, not an id. GetItemIndex maps the id, because the
             // separator before the radio items shifts the indices.
             popup.SetItemChecked(popup.GetItemIndex(id), mode == state.ThemeMode);
         }
         popup.AddSeparator();
-        popup.AddItem("\uE72E   Changer le mot de passe", PasswordItem);
-        popup.AddItem("\uF3B1   Se déconnecter", LogoutItem);
+        popup.AddItem(Icons.Lock + "   Changer le mot de passe", PasswordItem);
+        popup.AddItem(Icons.SignOut + "   Se déconnecter", LogoutItem);
         popup.IdPressed += (long id) =>
         {
             if (id == PasswordItem)
@@ -358,8 +359,8 @@ public partial class App : Control
             }
             else if (id >= ThemeItemBase)
             {
-                var mode = (Canevas.Ui.ThemeMode)(id - ThemeItemBase);
-                foreach (var other in Canevas.Ui.ThemePreference.All)
+                var mode = (ThemeMode)(id - ThemeItemBase);
+                foreach (var other in ThemePreference.All)
                 {
                     // The items are checked by hand, so only one radio item shows as checked
                     // before the deferred theme change rebuilds the sidebar.
@@ -375,7 +376,7 @@ public partial class App : Control
         wrapper.AddThemeConstantOverride("separation", 6);
         if (state.CanEditGuides)
         {
-            var pill = ThemeFactory.Pill("\uE70F  Éditeur des guides RH", ThemeFactory.Editor, ThemeFactory.White);
+            var pill = ThemeFactory.Pill(Icons.Edit + "  Éditeur des guides RH", ThemeFactory.Editor, ThemeFactory.White);
             pill.TooltipText = "Vous pouvez modifier les guides de « Conseils et astuces ».\n"
                 + "Vos modifications sont visibles par tous les utilisateurs de Canevas.";
             // The pill stops the mouse so its tooltip can show on hover.
@@ -469,7 +470,7 @@ public partial class App : Control
 
         if (!string.IsNullOrEmpty(downloadUrl))
         {
-            var download = new Button { Text = "\uE896   Télécharger l'installateur" };
+            var download = new Button { Text = Icons.Export + "   Télécharger l'installateur" };
             download.Pressed += () => OS.ShellOpen(downloadUrl);
             col.AddChild(download);
             // Production's only route, and the recovery route when the automatic one fails.

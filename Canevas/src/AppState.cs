@@ -50,7 +50,7 @@ public partial class AppState : Node
             // Quit only takes effect at the end of the frame. The fallback identity below lets the
             // rest of _EnterTree and other autoloads run until then without a null Build.
             GetTree().Quit(1);
-            Build = new BuildInfo("0.0.0-dev", "http://localhost:5080", ReleaseChannel.Dev, "");
+            Build = new BuildInfo(BuildInfo.DevVersion, BuildInfo.DevServerUrl, ReleaseChannel.Dev, "");
         }
 
         // When an installed copy takes over, this process still finishes its setup. IsHandingOver

@@ -4,6 +4,7 @@ using System.Linq;
 using Canevas.Core;
 using Canevas.Data;
 using Canevas.Export;
+using Canevas.Ui;
 using Godot;
 using Godot.Collections;
 
@@ -299,7 +300,7 @@ public partial class CanevasBuilder : Control
         var referentiel = Referentiel.Current;
         var ids = new List<string>(referentiel.Families.Select(f => f.Id));
         // "autres" is offered only when the bank actually holds questions in that family.
-        if (AppState.Instance.Bank.FamilyIds().Contains("autres")) ids.Add("autres");
+        if (AppState.Instance.Bank.FamilyIds().Contains(Referentiel.OtherFamilyId)) ids.Add(Referentiel.OtherFamilyId);
 
         // A family that no longer exists falls back to the first available one.
         if (!ids.Contains(_familyFilter)) _familyFilter = ids[0];
@@ -311,7 +312,7 @@ public partial class CanevasBuilder : Control
             _familyIds.AddRange(ids);
             _familyOpt.Clear();
             foreach (var id in ids)
-                _familyOpt.AddItem(id == "autres" ? "Autres compétences" : referentiel.Family(id).Label);
+                _familyOpt.AddItem(id == Referentiel.OtherFamilyId ? Referentiel.OtherFamilyName : referentiel.Family(id).Label);
         }
 
         // The selection is set on every call, because _familyFilter may have been changed in code
@@ -370,7 +371,7 @@ public partial class CanevasBuilder : Control
                     shownFamily = true;
                     if (searching)
                     {
-                        var famLabel = Styled(new Label { Text = group.FamilyId == "autres" ? group.FamilyName : (family?.Label ?? group.FamilyName) }, 16, ThemeFactory.AccentText);
+                        var famLabel = Styled(new Label { Text = group.FamilyId == Referentiel.OtherFamilyId ? group.FamilyName : (family?.Label ?? group.FamilyName) }, 16, ThemeFactory.AccentText);
                         famLabel.AddThemeFontOverride("font", ThemeFactory.Semibold);
                         _compList.AddChild(famLabel);
                     }
@@ -495,13 +496,13 @@ public partial class CanevasBuilder : Control
         }
         row.AddChild(textBox);
 
-        var edit = UiKit.IconButton("\uE70F", "Modifier cette question", () => OnEditCustom(q));
+        var edit = UiKit.IconButton(Icons.Edit, "Modifier cette question", () => OnEditCustom(q));
         edit.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         row.AddChild(edit);
         // Every question can be edited, but only custom questions get a delete button.
         if (q.IsCustom)
         {
-            var del = UiKit.IconButton("\uE74D", "Supprimer cette question personnalisée", () => OnDeleteCustom(q));
+            var del = UiKit.IconButton(Icons.Delete, "Supprimer cette question personnalisée", () => OnDeleteCustom(q));
             del.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
             del.AddThemeColorOverride("font_color", ThemeFactory.Danger);
             del.AddThemeColorOverride("font_hover_color", ThemeFactory.Danger);
@@ -688,7 +689,7 @@ public partial class CanevasBuilder : Control
             fam.AddItem(f.Label);
         // "Autres compétences" is always last, at index Families.Count. FamilyFromIndex and
         // FamilyIndex both rely on this.
-        fam.AddItem("Autres compétences");
+        fam.AddItem(Referentiel.OtherFamilyName);
         fam.Selected = 0;
 
         _customDialog.Confirmed += OnCustomConfirmed;
@@ -771,7 +772,7 @@ public partial class CanevasBuilder : Control
     {
         var families = Referentiel.Current.Families;
         // Any index past the real families, including the last "Autres" entry, maps to "autres".
-        return i >= 0 && i < families.Count ? families[i].Id : "autres";
+        return i >= 0 && i < families.Count ? families[i].Id : Referentiel.OtherFamilyId;
     }
 
     private static int FamilyIndex(string familyId)
@@ -982,8 +983,8 @@ public partial class CanevasBuilder : Control
     {
         foreach (var (path, icon) in new (string, string)[]
         {
-            ("%ResetBtn", "\uE710"), ("%LoadBtn", "\uE838"), ("%SaveBtn", "\uE74E"),
-            ("%ExportBtn", "\uE896"), ("%CustomBtn", "\uE710"), ("%RemoveLogoBtn", "\uE74D"),
+            ("%ResetBtn", Icons.Add), ("%LoadBtn", Icons.Open), ("%SaveBtn", Icons.Save),
+            ("%ExportBtn", Icons.Export), ("%CustomBtn", Icons.Add), ("%RemoveLogoBtn", Icons.Delete),
         })
         {
             var b = GetNode<Button>(path);

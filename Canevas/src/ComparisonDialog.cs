@@ -3,6 +3,7 @@ using System.Linq;
 using System.Globalization;
 using Canevas.Core;
 using Canevas.Data;
+using Canevas.Ui;
 using Godot;
 
 /// <summary>
@@ -56,7 +57,7 @@ public partial class ComparisonDialog : AcceptDialog
         outer.AddChild(scroll);
 
         // The "back" action name must match the string tested in the CustomAction handler below.
-        _back = AddButton("\uE76B   Choisir les candidats", false, "back");
+        _back = AddButton(Icons.ChevronLeft + "   Choisir les candidats", false, "back");
         _back.Hide();
         CustomAction += (StringName action) =>
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Canevas.Guides;
+using Canevas.Ui;
 using Godot;
 
 public partial class Conseils : Control
@@ -99,9 +100,9 @@ public partial class Conseils : Control
         root.AddThemeConstantOverride("separation", 16);
         AddChild(root);
 
-        _newBtn = UiKit.Button("\uE710", "Nouveau guide", "PrimaryButton", () => StartEditing(null));
+        _newBtn = UiKit.Button(Icons.Add, "Nouveau guide", "PrimaryButton", () => StartEditing(null));
         _newBtn.TooltipText = "Créer un guide, visible par tous les utilisateurs.";
-        _deletedBtn = UiKit.Button("\uE81C", "Guides supprimés…", "GhostButton",
+        _deletedBtn = UiKit.Button(Icons.History, "Guides supprimés…", "GhostButton",
             () => DeletedGuidesDialog.Open(this, id => LoadGuides(id, "Guide restauré.")));
         root.AddChild(UiKit.PageHeader(
             "Conseils et astuces",
@@ -124,15 +125,15 @@ public partial class Conseils : Control
         _listActions = new HBoxContainer();
         _listActions.AddThemeConstantOverride("separation", 4);
         _listActions.AddChild(new Label { Text = "Ordre", ThemeTypeVariation = "CaptionLabel", SizeFlagsHorizontal = SizeFlags.ExpandFill });
-        _upBtn = UiKit.IconButton("\uE70E", "Monter le guide choisi", () => Move(-1));
-        _downBtn = UiKit.IconButton("\uE70D", "Descendre le guide choisi", () => Move(1));
+        _upBtn = UiKit.IconButton(Icons.Up, "Monter le guide choisi", () => Move(-1));
+        _downBtn = UiKit.IconButton(Icons.Down, "Descendre le guide choisi", () => Move(1));
         _listActions.AddChild(_upBtn);
         _listActions.AddChild(_downBtn);
         listColumn.AddChild(_listActions);
 
         _status = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, ThemeTypeVariation = "CaptionLabel" };
         listColumn.AddChild(_status);
-        _retryBtn = UiKit.Button("\uE72C", "Réessayer", null, () => LoadGuides(_selected?.Id));
+        _retryBtn = UiKit.Button(Icons.Refresh, "Réessayer", null, () => LoadGuides(_selected?.Id));
         _retryBtn.Visible = false;
         listColumn.AddChild(_retryBtn);
         split.AddChild(listColumn);
@@ -172,10 +173,10 @@ public partial class Conseils : Control
 
         _readerActions = new HBoxContainer { SizeFlagsVertical = SizeFlags.ShrinkBegin };
         _readerActions.AddThemeConstantOverride("separation", 6);
-        var edit = UiKit.Button("\uE70F", "Modifier", null, () => { if (_selected != null) StartEditing(_selected); });
-        var history = UiKit.Button("\uE81C", "Historique…", "GhostButton",
+        var edit = UiKit.Button(Icons.Edit, "Modifier", null, () => { if (_selected != null) StartEditing(_selected); });
+        var history = UiKit.Button(Icons.History, "Historique…", "GhostButton",
             () => { if (_selected != null) GuideHistoryDialog.Open(this, _selected, () => LoadGuides(_selected.Id, "Version restaurée.")); });
-        var delete = UiKit.IconButton("\uE74D", "Supprimer ce guide (restaurable)", ConfirmDelete);
+        var delete = UiKit.IconButton(Icons.Delete, "Supprimer ce guide (restaurable)", ConfirmDelete);
         delete.AddThemeColorOverride("font_color", ThemeFactory.Danger);
         delete.AddThemeColorOverride("font_hover_color", ThemeFactory.Danger);
         _readerActions.AddChild(history);
@@ -203,7 +204,7 @@ public partial class Conseils : Control
             ThemeFactory.Flat(ThemeFactory.Editor, ThemeFactory.Editor, 8, 0, 14, 10));
         var bannerText = new Label
         {
-            Text = "\uE70F   Mode édition : l'enregistrement modifie ce guide pour tous les utilisateurs. "
+            Text = Icons.Edit + "   Mode édition : l'enregistrement modifie ce guide pour tous les utilisateurs. "
                  + "Chaque version reste dans l'historique.",
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
         };
@@ -268,7 +269,7 @@ public partial class Conseils : Control
 
         var actions = new HBoxContainer();
         actions.AddThemeConstantOverride("separation", 8);
-        _saveBtn = UiKit.Button("\uE74E", "Enregistrer pour tous", "PrimaryButton", Save);
+        _saveBtn = UiKit.Button(Icons.Save, "Enregistrer pour tous", "PrimaryButton", Save);
         _cancelBtn = UiKit.Button(null, "Annuler", "GhostButton", ConfirmCancel);
         _editorStatus = new Label
         {
@@ -320,23 +321,23 @@ public partial class Conseils : Control
         Tool("Sous-titre", "Sous-titre (### au début de la ligne)",
             () => StyleLines(LineStyle.Heading3));
         bar.AddChild(new VSeparator());
-        Tool("\uE8DD  Gras", "**texte en gras**", () => WrapSelection("**", "texte en gras"));
-        Tool("\uE8DB  Italique", "*texte en italique*", () => WrapSelection("*", "texte en italique"));
+        Tool(Icons.Bold + "  Gras", "**texte en gras**", () => WrapSelection("**", "texte en gras"));
+        Tool(Icons.Italic + "  Italique", "*texte en italique*", () => WrapSelection("*", "texte en italique"));
         bar.AddChild(new VSeparator());
-        Tool("\uE8FD  Liste", "Liste à puces (- au début de chaque ligne)",
+        Tool(Icons.List + "  Liste", "Liste à puces (- au début de chaque ligne)",
             () => StyleLines(LineStyle.Bullet));
         Tool("1.  Liste", "Liste numérotée (1. au début de chaque ligne)",
             () => StyleLines(LineStyle.Numbered));
-        Tool("\uE946  Encadré", "Encadré, astuce ou citation (> au début de la ligne)",
+        Tool(Icons.Info + "  Encadré", "Encadré, astuce ou citation (> au début de la ligne)",
             () => StyleLines(LineStyle.Quote));
         bar.AddChild(new VSeparator());
-        Tool("\uE71B  Lien…", "Lien vers un site web ou une adresse courriel",
+        Tool(Icons.Link + "  Lien…", "Lien vers un site web ou une adresse courriel",
             () => GuideLinkDialog.Open(this, _textEdit.GetSelectedText(),
                 markup => ReplaceSelection(markup)));
 
         _imageBtn = new Button
         {
-            Text = "\uE8B9  Image…",
+            Text = Icons.Image + "  Image…",
             TooltipText = "Insérer une image (PNG, JPEG ou WebP)",
             FocusMode = FocusModeEnum.None,
             ThemeTypeVariation = "GhostButton",
@@ -356,7 +357,7 @@ public partial class Conseils : Control
         bar.AddThemeConstantOverride("h_separation", 4);
         bar.AddThemeConstantOverride("v_separation", 4);
 
-        var label = new Label { Text = "\uE8B9  Image", SizeFlagsVertical = SizeFlags.ShrinkCenter };
+        var label = new Label { Text = Icons.Image + "  Image", SizeFlagsVertical = SizeFlags.ShrinkCenter };
         label.AddThemeFontOverride("font", ThemeFactory.Semibold);
         label.AddThemeColorOverride("font_color", ThemeFactory.AccentText);
         bar.AddChild(label);
@@ -377,7 +378,7 @@ public partial class Conseils : Control
             () => EditImage(i => i.WidthPercent = null));
         _imageWidth = new SpinBox
         {
-            MinValue = 10, MaxValue = 100, Step = 5, Suffix = "%",
+            MinValue = GuideImageMarkup.MinWidthPercent, MaxValue = GuideImageMarkup.MaxWidthPercent, Step = 5, Suffix = "%",
             TooltipText = "Largeur précise, en pourcentage de la page",
             CustomMinimumSize = new Vector2(90, 0),
         };
@@ -412,9 +413,9 @@ public partial class Conseils : Control
         bar.AddChild(_imageAlt);
         bar.AddChild(new VSeparator());
 
-        Tool("\uE70E  Monter", "Placer l'image avant le bloc précédent (paragraphe, liste, titre…)",
+        Tool(Icons.Up + "  Monter", "Placer l'image avant le bloc précédent (paragraphe, liste, titre…)",
             () => MoveImage(-1));
-        Tool("\uE70D  Descendre", "Placer l'image après le bloc suivant", () => MoveImage(1));
+        Tool(Icons.Down + "  Descendre", "Placer l'image après le bloc suivant", () => MoveImage(1));
         return bar;
     }
 
@@ -569,7 +570,7 @@ public partial class Conseils : Control
 
             _list.Clear();
             foreach (var guide in list.Guides)
-                _list.AddItem("\uE82D   " + guide.Title);
+                _list.AddItem(Icons.Guides + "   " + guide.Title);
 
             _status.Text = message;
             // If the requested id is gone, or selectId is null, the first guide is selected

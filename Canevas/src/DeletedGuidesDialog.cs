@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Canevas.Guides;
+using Canevas.Ui;
 using Godot;
 
 /// <summary>
@@ -47,7 +48,7 @@ public partial class DeletedGuidesDialog : AcceptDialog
         _list.ItemSelected += _ => _restore.Disabled = false;
         body.AddChild(_list);
 
-        _restore = AddButton("\uE7A7   Restaurer", false, "restore");
+        _restore = AddButton(Icons.Undo + "   Restaurer", false, "restore");
         _restore.Disabled = true;
         CustomAction += action =>
         {

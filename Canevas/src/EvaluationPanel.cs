@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Canevas.Core;
 using Canevas.Data;
+using Canevas.Ui;
 using Godot;
 
 /// <summary>
@@ -97,9 +98,9 @@ public partial class EvaluationPanel : ScrollContainer
 		HFlowContainer actions = new();
 		actions.AddThemeConstantOverride("h_separation", 8);
 		actions.AddThemeConstantOverride("v_separation", 8);
-		Button newCandidate = UiKit.Button("\uE77B", "Nouveau candidat", null, () => NewCandidateRequested?.Invoke());
+		Button newCandidate = UiKit.Button(Icons.Contact, "Nouveau candidat", null, () => NewCandidateRequested?.Invoke());
 		newCandidate.TooltipText = "Même entrevue (questions, poste, évaluateurs) pour un autre candidat : nouveau canevas à enregistrer.";
-		Button compare = UiKit.Button("\uE8EF", "Comparer les candidats…", null, () => CompareRequested?.Invoke());
+		Button compare = UiKit.Button(Icons.Compare, "Comparer les candidats…", null, () => CompareRequested?.Invoke());
 		compare.TooltipText = "Comparer les évaluations de plusieurs candidats.";
 		actions.AddChild(newCandidate);
 		actions.AddChild(compare);
@@ -113,7 +114,7 @@ public partial class EvaluationPanel : ScrollContainer
 		// below.
 		if (competences.Count == 0)
 		{
-			_list.AddChild(UiKit.EmptyState("\uE73E", "Aucune compétence à évaluer",
+			_list.AddChild(UiKit.EmptyState(Icons.Check, "Aucune compétence à évaluer",
 				"Cochez des questions par compétence dans la banque : chaque compétence retenue pourra être cotée ici."));
 		}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Canevas.Guides;
+using Canevas.Ui;
 using Godot;
 
 /// <summary>
@@ -58,7 +59,7 @@ public partial class GuideHistoryDialog : AcceptDialog
         right.AddChild(_preview);
         split.AddChild(right);
 
-        _restore = AddButton("\uE7A7   Restaurer cette version", false, "restore");
+        _restore = AddButton(Icons.Undo + "   Restaurer cette version", false, "restore");
         _restore.Disabled = true;
         CustomAction += action =>
         {

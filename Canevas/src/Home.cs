@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using Canevas.Ui;
 
 /// <summary>Tableau de bord — présenté comme un tableau de bord orienté action (canevas récent, modules).</summary>
 public partial class Home : Control
@@ -23,9 +24,9 @@ public partial class Home : Control
 
         AppState state = AppState.Instance;
         DateTime now = DateTime.Now;
-        root.AddChild(UiKit.PageHeader(Canevas.Ui.UiText.Welcome(state.CurrentUser, now), Canevas.Ui.UiText.LongDate(now)));
+        root.AddChild(UiKit.PageHeader(UiText.Welcome(state.CurrentUser, now), UiText.LongDate(now)));
 
-        (string title, string detail)? resume = Canevas.Ui.UiText.CanvasSummary(state.Canvas);
+        (string title, string detail)? resume = UiText.CanvasSummary(state.Canvas);
         // The resume card appears only when the summary yields a title and detail; otherwise the
         // page starts straight at the modules.
         if (resume is { } resumed)
@@ -39,14 +40,14 @@ public partial class Home : Control
         grid.AddThemeConstantOverride("v_separation", 16);
         root.AddChild(grid);
 
-        grid.AddChild(ModuleCard("\uE8A5", "Canevas d'entrevue", "Composez un canevas à partir de la banque de questions par compétences, évaluez les candidats et exportez-le en Word.", "Ouvrir",
-            () => App.Instance.Navigate("res://Scenes/Canevas.tscn")));
-        grid.AddChild(ModuleCard("\uE82D", "Conseils et astuces", "Guides RH : conduite d'entrevue, aspects juridiques et bonnes pratiques.", "Consulter",
-            () => App.Instance.Navigate("res://Scenes/Conseils.tscn")));
+        grid.AddChild(ModuleCard(Icons.Canvas, "Canevas d'entrevue", "Composez un canevas à partir de la banque de questions par compétences, évaluez les candidats et exportez-le en Word.", "Ouvrir",
+            () => App.Instance.Navigate(App.CanevasScene)));
+        grid.AddChild(ModuleCard(Icons.Guides, "Conseils et astuces", "Guides RH : conduite d'entrevue, aspects juridiques et bonnes pratiques.", "Consulter",
+            () => App.Instance.Navigate(App.ConseilsScene)));
         // A null action marks this module as upcoming: its card gets a "Bientôt" pill and a ghost
         // "En savoir plus" button, though it still navigates.
-        grid.AddChild(ModuleCard("\uE716", "Planification de main d'œuvre", "Anticiper les besoins en personnel. Prochaine grande étape de la plateforme.", null,
-            () => App.Instance.Navigate("res://Scenes/Planification.tscn")));
+        grid.AddChild(ModuleCard(Icons.People, "Planification de main d'œuvre", "Anticiper les besoins en personnel. Prochaine grande étape de la plateforme.", null,
+            () => App.Instance.Navigate(App.PlanificationScene)));
     }
 
     /// <summary>Carte de reprise : rouvrir le canevas en cours sans repasser par sa liste.</summary>
@@ -57,7 +58,7 @@ public partial class Home : Control
         row.AddThemeConstantOverride("separation", 16);
         content.AddChild(row);
 
-        row.AddChild(UiKit.IconBadge("\uE8A5", 48));
+        row.AddChild(UiKit.IconBadge(Icons.Canvas, 48));
         VBoxContainer text = new() { SizeFlagsHorizontal = SizeFlags.ExpandFill, Alignment = BoxContainer.AlignmentMode.Center };
         text.AddThemeConstantOverride("separation", 2);
         HBoxContainer head = new();
@@ -72,7 +73,7 @@ public partial class Home : Control
 
         // Resuming reopens the same scene as the module card; the canvas in progress is kept in
         // application state, not passed here.
-        Button resume = UiKit.Button(null, "Continuer   \uE76C", "PrimaryButton", () => App.Instance.Navigate("res://Scenes/Canevas.tscn"));
+        Button resume = UiKit.Button(null, "Continuer   " + Icons.ChevronRight, "PrimaryButton", () => App.Instance.Navigate(App.CanevasScene));
         resume.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         row.AddChild(resume);
         return panel;
@@ -104,7 +105,7 @@ public partial class Home : Control
 
         Button cta = action == null
             ? UiKit.Button(null, "En savoir plus", "GhostButton", open)
-            : UiKit.Button(null, action + "   \uE76C", null, open);
+            : UiKit.Button(null, action + "   " + Icons.ChevronRight, null, open);
         cta.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
         content.AddChild(cta);
 

@@ -30,7 +30,7 @@ public static class InstalledCopyLauncher
         string installLocation, version;
         try
         {
-            using RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + InstalledCopy.UninstallKeyName(build.Channel));
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey(InstalledCopy.UninstallRoot + "\\" + InstalledCopy.UninstallKeyName(build.Channel));
             // No uninstall entry for this channel means nothing is installed, so this copy runs.
             if (key == null) return false;
             installLocation = key.GetValue("InstallLocation") as string;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Canevas.Data;
+using Canevas.Ui;
 using Godot;
 
 /// <summary>
@@ -133,7 +134,7 @@ public partial class JobCategoriesDialog : AcceptDialog
       var edit = new LineEdit
       {
         Text = name,
-        MaxLength = 50,
+        MaxLength = JobCategorySettings.MaxNameLength,
         SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         TooltipText = "Modifiez le nom puis appuyez sur Entrée pour renommer."
       };
@@ -154,7 +155,7 @@ public partial class JobCategoriesDialog : AcceptDialog
         ThemeTypeVariation = "MutedLabel"
       });
 
-      var del = UiKit.IconButton("\uE74D", $"Supprimer la catégorie « {name} »", () => ConfirmRemove(name));
+      var del = UiKit.IconButton(Icons.Delete, $"Supprimer la catégorie « {name} »", () => ConfirmRemove(name));
       del.AddThemeColorOverride("font_color", ThemeFactory.Danger);
       del.AddThemeColorOverride("font_hover_color", ThemeFactory.Danger);
       row.AddChild(del);
@@ -166,10 +167,10 @@ public partial class JobCategoriesDialog : AcceptDialog
     var newEdit = new LineEdit
     {
       PlaceholderText = "Nouvelle catégorie (ex. Stagiaire)",
-      MaxLength = 50,
+      MaxLength = JobCategorySettings.MaxNameLength,
       SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
     };
-    var addButton = UiKit.Button("\uE710", "Ajouter", null);
+    var addButton = UiKit.Button(Icons.Add, "Ajouter", null);
 
     void AddCategory()
     {
@@ -225,7 +226,7 @@ public partial class JobCategoriesDialog : AcceptDialog
       if (c.FamilyId != family)
       {
         family = c.FamilyId;
-        var label = new Label { Text = Referentiel.Current.Family(c.FamilyId)?.Label ?? "Autres compétences" };
+        var label = new Label { Text = Referentiel.Current.Family(c.FamilyId)?.Label ?? Referentiel.OtherFamilyName };
         label.Text = label.Text.ToUpperInvariant();
         label.AddThemeFontSizeOverride("font_size", 12);
         label.AddThemeFontOverride("font", ThemeFactory.Semibold);

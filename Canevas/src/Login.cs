@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using Canevas.Core;
+using Canevas.Ui;
 
 /// <summary>
 /// Écran de connexion et d'inscription.
@@ -176,10 +177,10 @@ public partial class Login : Control
         box.AddChild(new Control { CustomMinimumSize = new Vector2(0, 18) });
         (string Icon, string Text)[] points =
         {
-            ("\uE8A5", "Canevas d'entrevue par compétences"),
-            ("\uE73E", "Grille d'évaluation et comparaison des candidats"),
-            ("\uE82D", "Guides et bonnes pratiques RH"),
-            ("\uE896", "Export Word prêt à imprimer"),
+            (Icons.Canvas, "Canevas d'entrevue par compétences"),
+            (Icons.Check, "Grille d'évaluation et comparaison des candidats"),
+            (Icons.Guides, "Guides et bonnes pratiques RH"),
+            (Icons.Export, "Export Word prêt à imprimer"),
         };
         foreach ((string icon, string text) in points)
         {
@@ -216,7 +217,7 @@ public partial class Login : Control
 
         var footnote = new Label
         {
-            Text = "\uE72E  Accès sécurisé : la plateforme contient des données privées aux entreprises.",
+            Text = Icons.Lock + "  Accès sécurisé : la plateforme contient des données privées aux entreprises.",
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
         };
         footnote.AddThemeFontSizeOverride("font_size", 12);

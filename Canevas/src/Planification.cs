@@ -1,4 +1,5 @@
 using Godot;
+using Canevas.Ui;
 
 public partial class Planification : Control
 {
@@ -12,10 +13,10 @@ public partial class Planification : Control
 
         content.AddChild(UiKit.PageHeader("Planification de main d'œuvre", "Module à venir"));
         // Placeholder page; its only action is the button that navigates back to the home scene.
-        content.AddChild(UiKit.EmptyState("\uE716",
+        content.AddChild(UiKit.EmptyState(Icons.People,
             "Bientôt dans Canevas",
             "Cette section permettra d'anticiper les besoins en personnel : départs prévus, postes à pourvoir, relève. En attendant, les canevas d'entrevue et les guides RH sont prêts à l'emploi.",
-            UiKit.Button("\uE80F", "Retour à l'accueil", null, () =>
-                App.Instance.Navigate("res://Scenes/Home.tscn"))));
+            UiKit.Button(Icons.Home, "Retour à l'accueil", null, () =>
+                App.Instance.Navigate(App.HomeScene))));
     }
 }

@@ -306,10 +306,10 @@ public partial class SelfTest : Node
 		// Les quatre écrans principaux, chacun dans les deux palettes.
 		var screens = new[]
 		{
-			("1-accueil", "res://Scenes/Home.tscn"),
-			("2-conseils", "res://Scenes/Conseils.tscn"),
-			("3-canevas", "res://Scenes/Canevas.tscn"),
-			("4-planification", "res://Scenes/Planification.tscn"),
+			("1-accueil", App.HomeScene),
+			("2-conseils", App.ConseilsScene),
+			("3-canevas", App.CanevasScene),
+			("4-planification", App.PlanificationScene),
 		};
 		foreach (var mode in modes)
 		{
@@ -322,7 +322,7 @@ public partial class SelfTest : Node
 				App.Instance.Navigate(path);
 				await Snap($"{label}-{palette}", 1.8);
 
-				if (path == "res://Scenes/Conseils.tscn")
+				if (path == App.ConseilsScene)
 				{
 					if (PressButton("Historique…"))
 					{
@@ -344,7 +344,7 @@ public partial class SelfTest : Node
 				}
 
 				// « Catégories… » ouvre un dialogue, capturé puis fermé.
-				if (path == "res://Scenes/Canevas.tscn")
+				if (path == App.CanevasScene)
 				{
 					if (PressButton("Catégories…"))
 					{

@@ -98,7 +98,7 @@ public class QuestionBank
     {
         // The "0" in the key holds the place where competence questions put the family, so these
         // keys never match that format.
-        _questions.Add(new Question(text, section, CompetenceType.Aucune, "", false) { Id = StableId($"{(int)section}|{0}||{text}") });
+        _questions.Add(new Question(text, section, CompetenceType.Aucune, "", false) { Id = StableId($"{(int)section}|0||{text}") });
     }
 
     void AddReferentielSeed(string familyId, string competence, QuestionApproach approach, string text)
@@ -106,7 +106,7 @@ public class QuestionBank
         _questions.Add(new Question(text, SectionType.Competence, CompetenceType.Aucune, competence, false)
         {
             Family = familyId, Approach = approach,
-            Id = StableId($"{1}|{familyId}|{competence}|{text}"),
+            Id = StableId($"{(int)SectionType.Competence}|{familyId}|{competence}|{text}"),
         });
     }
 

@@ -11,7 +11,7 @@ public sealed class CompetenceFamily
     /// The "autres" family has no code to show. For example, Id "14" with Name "Gestion" gives "14
     /// Gestion".
     /// </summary>
-    [JsonIgnore] public string Label => Id == "autres" ? Name : Id + " " + Name;
+    [JsonIgnore] public string Label => Id == Referentiel.OtherFamilyId ? Name : Id + " " + Name;
 
     [JsonPropertyName("id")] public string Id { get; set; } = "";
     [JsonPropertyName("nom")] public string Name { get; set; } = "";

@@ -38,11 +38,11 @@ public static class CanvasExporter
 
         // Context
         Heading1(sb, "Mise en contexte");
-        Heading2(sb, "Accueil du candidat");
+        Heading2(sb, QuestionBank.Contexte.AccueilTitre);
         foreach (string pt in QuestionBank.Contexte.AccueilPoints) Bullet(sb, pt);
-        Heading2(sb, "Objectifs de l'entrevue");
+        Heading2(sb, QuestionBank.Contexte.ObjectifsTitre);
         foreach (string pt in QuestionBank.Contexte.ObjectifsPoints) Bullet(sb, pt);
-        Line(sb, "La rencontre est d'une durée d'environ 30 à 45 minutes. Une période de questions est prévue à la fin.");
+        Line(sb, QuestionBank.Contexte.DureeNote);
         sb.Append(@"\par ");
 
         // Sections
@@ -154,11 +154,11 @@ public static class CanvasExporter
         sb.AppendLine("Date de l'entrevue : " + Fallback(c.InterviewDate));
         sb.AppendLine();
         sb.AppendLine("MISE EN CONTEXTE");
-        sb.AppendLine("  Accueil du candidat :");
+        sb.AppendLine("  " + QuestionBank.Contexte.AccueilTitre + " :");
         foreach (string pt in QuestionBank.Contexte.AccueilPoints) sb.AppendLine("    - " + pt);
-        sb.AppendLine("  Objectifs de l'entrevue :");
+        sb.AppendLine("  " + QuestionBank.Contexte.ObjectifsTitre + " :");
         foreach (string pt in QuestionBank.Contexte.ObjectifsPoints) sb.AppendLine("    - " + pt);
-        sb.AppendLine("  La rencontre est d'une durée d'environ 30 à 45 minutes. Une période de questions est prévue à la fin.");
+        sb.AppendLine("  " + QuestionBank.Contexte.DureeNote);
         sb.AppendLine();
 
         PlainSection(sb, c, SectionType.Introduction, "QUESTIONS D'INTRODUCTION");

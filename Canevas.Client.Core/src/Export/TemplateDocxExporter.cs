@@ -97,11 +97,11 @@ public static class TemplateDocxExporter
         Add(body, "Date de l'entrevue : " + Or(c.InterviewDate));
 
         Add(body, "Mise en contexte", s.Heading1);
-        Add(body, "Accueil du candidat", s.Heading2);
+        Add(body, QuestionBank.Contexte.AccueilTitre, s.Heading2);
         foreach (var p in QuestionBank.Contexte.AccueilPoints) Add(body, p, s.ListParagraph);
-        Add(body, "Objectifs de l'entrevue", s.Heading2);
+        Add(body, QuestionBank.Contexte.ObjectifsTitre, s.Heading2);
         foreach (var o in QuestionBank.Contexte.ObjectifsPoints) Add(body, o, s.ListParagraph);
-        Add(body, "La rencontre est d'une durée d'environ 30 à 45 minutes. Une période de questions est prévue à la fin.");
+        Add(body, QuestionBank.Contexte.DureeNote);
 
         SectionContent(body, s, c, SectionType.Introduction, "Questions d'introduction");
 
